@@ -1,0 +1,11 @@
+namespace TelroRex.Core.Application.Ports;
+
+/// <summary>
+/// Named direct-mode profiles.
+/// </summary>
+public enum DirectProfile
+{
+    Gentle,
+    Balanced,
+    Compatibility
+}

@@ -1,0 +1,13 @@
+namespace TelroRex.Core.Infrastructure.Srsp;
+
+/// <summary>
+/// Checks that the daemon actually serves traffic after startup, beyond
+/// what the control plane reports.
+/// </summary>
+public interface ISrspStartupProbe
+{
+    /// <summary>
+    /// Probes the daemon's listener and reports whether it is reachable.
+    /// </summary>
+    Task<SrspStartupProbeResult> ProbeAsync(SrspStartupProbeRequest request, CancellationToken cancellationToken = default);
+}
