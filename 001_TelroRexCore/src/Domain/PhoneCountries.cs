@@ -25,7 +25,7 @@ public static class PhoneCountries
         new() { IsoCode = "ID", DisplayName = "Indonesia", DialCode = "+62", GroupSizes = [3, 3, 4, 3] },
         new() { IsoCode = "SA", DisplayName = "Saudi Arabia", DialCode = "+966", GroupSizes = [2, 3, 4] },
         new() { IsoCode = "AE", DisplayName = "United Arab Emirates", DialCode = "+971", GroupSizes = [2, 3, 4] },
-        new() { IsoCode = "ET", DisplayName = "Eesti", DialCode = "+372", GroupSizes = [4, 4] },
+        new() { IsoCode = "EE", DisplayName = "Eesti", DialCode = "+372", GroupSizes = [4, 4] },
         new() { IsoCode = "BD", DisplayName = "বাংলাদেশ", DialCode = "+880", GroupSizes = [4, 6] },
         new() { IsoCode = "DE", DisplayName = "Deutschland", DialCode = "+49", GroupSizes = [3, 3, 4, 3] },
         new() { IsoCode = "NL", DisplayName = "Nederland", DialCode = "+31", GroupSizes = [2, 3, 4] },
@@ -68,7 +68,7 @@ public static class PhoneCountries
             "hi" => Require("IN"),
             "id" => Require("ID"),
             "ar" => Require("SA"),
-            "et" => Require("ET"),
+            "et" => Require("EE"),
             "bn" => Require("BD"),
             _ => Require("US"),
         };

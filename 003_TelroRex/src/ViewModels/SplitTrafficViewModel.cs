@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
 using TelroRex.ViewModels;
 using TelroRex.Core.Application.DTOs;
+using TelroRex.Core.Infrastructure.Api;
 using TelroRex.Core.Application.UseCases;
 using TelroRex.Core.Domain.Entities;
 using TelroRex.Services.Subscription;
@@ -305,7 +306,7 @@ public sealed class SplitTrafficViewModel : ViewModelBase
         {
             _logger.LogInformation("Saving split traffic configuration");
 
-            var configDto = new SplitTrafficConfigUpdateDto
+            var configDto = new SplitTrafficConfigRequest
             {
                 Enabled = IsEnabled,
                 DiscordServerId = DiscordServerId,

@@ -1,4 +1,3 @@
-using TelroRex.Core.Infrastructure.Diagnostics;
 using System.Text.Json;
 
 namespace TelroRex.Core.Application.Ports;

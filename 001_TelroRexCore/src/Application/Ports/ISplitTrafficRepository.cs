@@ -1,4 +1,5 @@
 using TelroRex.Core.Application.DTOs;
+using TelroRex.Core.Infrastructure.Api;
 
 namespace TelroRex.Core.Application.Ports;
 
@@ -10,10 +11,10 @@ public interface ISplitTrafficRepository
     /// <summary>
     /// Load the current split-tunnel configuration (fail-open: returns cached or default on network error).
     /// </summary>
-    Task<SplitTrafficConfigDto> GetSplitTrafficConfigAsync(CancellationToken cancellationToken = default);
+    Task<SplitTrafficConfigResponse> GetSplitTrafficConfigAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Save the split-tunnel configuration (update only).
     /// </summary>
-    Task SaveSplitTrafficConfigAsync(SplitTrafficConfigUpdateDto config, CancellationToken cancellationToken = default);
+    Task SaveSplitTrafficConfigAsync(SplitTrafficConfigRequest config, CancellationToken cancellationToken = default);
 }

@@ -1,3 +1,4 @@
+using TelroRex.Core.Application.UseCases;
 using TelroRex.Core.Domain.Entities;
 
 namespace TelroRex.Core.Application.Ports;

@@ -16,7 +16,7 @@ public interface IWebsiteUpdateMetadataService
     /// <summary>
     /// Check if the fetched website metadata indicates a newer version than currentVersion.
     /// </summary>
-    Task<UpdateCheckResult?> CheckForUpdateAsync(
+    Task<UpdateCheckResult> CheckForUpdateAsync(
         string currentVersion,
         CancellationToken cancellationToken = default);
 }

@@ -1,4 +1,5 @@
 using TelroRex.Core.Application.DTOs;
+using TelroRex.Core.Infrastructure.Api;
 
 namespace TelroRex.Core.Application.UseCases;
 
@@ -12,13 +13,13 @@ public sealed record BoostAiRouteResult
     public string? ErrorMessage { get; init; }
 
     /// <summary>服务端返回的智能调度数据；失败时为 null。</summary>
-    public BoostAiRouteResponseDto? Response { get; init; }
+    public BoostAiRouteResponse? Response { get; init; }
 
     /// <summary>
     /// Sets only IsSuccess and Response, so ErrorMessage stays null on success. The response is
     /// stored as given, with no null check here.
     /// </summary>
-    public static BoostAiRouteResult Success(BoostAiRouteResponseDto response)
+    public static BoostAiRouteResult Success(BoostAiRouteResponse response)
         => new() { IsSuccess = true, Response = response };
 
     /// <summary>

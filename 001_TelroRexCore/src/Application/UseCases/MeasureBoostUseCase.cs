@@ -1,5 +1,6 @@
 using System.Net;
 using TelroRex.Core.Application.DTOs;
+using TelroRex.Core.Infrastructure.Api;
 using TelroRex.Core.Application.Ports;
 using TelroRex.Core.Domain.Entities;
 using TelroRex.Core.Domain.Repositories;
@@ -132,12 +133,12 @@ public sealed record BoostMeasureResult {
     /// <summary>
     /// Gets or initializes the measurement response (null if failed).
     /// </summary>
-    public BoostMeasureResponseDto? Response { get; init; }
+    public BoostMeasureResponse? Response { get; init; }
 
     /// <summary>
     /// Creates a success result.
     /// </summary>
-    public static BoostMeasureResult Success(BoostMeasureResponseDto response) {
+    public static BoostMeasureResult Success(BoostMeasureResponse response) {
         // On success ErrorMessage stays null, and on failure Response stays null. Callers should
         // check IsSuccess before reading either.
         return new BoostMeasureResult {

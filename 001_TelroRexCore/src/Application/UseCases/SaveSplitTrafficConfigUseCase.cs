@@ -1,5 +1,6 @@
 using System.Net;
 using TelroRex.Core.Application.DTOs;
+using TelroRex.Core.Infrastructure.Api;
 using TelroRex.Core.Application.Ports;
 using TelroRex.Core.Domain.Entities;
 using Microsoft.Extensions.Logging;
@@ -38,7 +39,7 @@ public sealed class SaveSplitTrafficConfigUseCase {
     /// <returns>Save config result.</returns>
     /// <exception cref="ArgumentNullException">Thrown when config is null.</exception>
     public async Task<SaveConfigResult> ExecuteAsync(
-        SplitTrafficConfigUpdateDto config,
+        SplitTrafficConfigRequest config,
         CancellationToken cancellationToken = default) {
         // The null check sits outside the try, so a null config throws to the caller instead of
         // becoming a failure result.

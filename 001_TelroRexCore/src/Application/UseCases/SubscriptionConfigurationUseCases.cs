@@ -1,4 +1,5 @@
 using TelroRex.Core.Application.DTOs;
+using TelroRex.Core.Infrastructure.Api;
 
 namespace TelroRex.Core.Application.UseCases;
 
@@ -17,13 +18,13 @@ public sealed record SplitTrafficConfigResult
     public string? ErrorMessage { get; init; }
 
     /// <summary>分流配置数据；失败时为 null。</summary>
-    public SplitTrafficConfigDto? Response { get; init; }
+    public SplitTrafficConfigResponse? Response { get; init; }
 
     /// <summary>
     /// ErrorMessage stays null here, which keeps the rule that exactly one of Response and
     /// ErrorMessage is set.
     /// </summary>
-    public static SplitTrafficConfigResult Success(SplitTrafficConfigDto response)
+    public static SplitTrafficConfigResult Success(SplitTrafficConfigResponse response)
         => new() { IsSuccess = true, Response = response };
 
     /// <summary>

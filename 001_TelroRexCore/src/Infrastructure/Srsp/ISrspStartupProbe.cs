@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace TelroRex.Core.Infrastructure.Srsp;
 
 /// <summary>
@@ -11,3 +13,6 @@ public interface ISrspStartupProbe
     /// </summary>
     Task<SrspStartupProbeResult> ProbeAsync(SrspStartupProbeRequest request, CancellationToken cancellationToken = default);
 }
+
+/// <summary>Startup HTTPS probe after SRSP connect + optional system proxy.</summary>
+public sealed record SrspStartupProbeResult(string Url, HttpStatusCode StatusCode);

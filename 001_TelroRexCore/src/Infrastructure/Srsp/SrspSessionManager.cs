@@ -10,14 +10,6 @@ using System.Security.Principal;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using TelroRex.Core.Application.Ports;
-using TelroRex.Core.Application.Security;
-using TelroRex.Core.Domain.Models;
-using TelroRex.Core.Domain.Enums;
-using TelroRex.Core.Domain.ValueObjects;
-using TelroRex.Core.Infrastructure.Downstream;
-using TelroRex.Core.Infrastructure.GameBoost;
-using TelroRex.Core.Infrastructure.Network;
-using TelroRex.Core.Infrastructure.Retention;
 using TelroRex.Core.Infrastructure.Windows;
 
 namespace TelroRex.Core.Infrastructure.Srsp;

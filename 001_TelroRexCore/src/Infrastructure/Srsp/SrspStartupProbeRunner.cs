@@ -2,12 +2,8 @@ using System.Net;
 using TelroRex.Core.Application.Ports;
 using TelroRex.Core.Domain;
 using TelroRex.Core.Infrastructure.Windows;
-using TelroRex.Core.Services.RandomMimicry;
 using Microsoft.Extensions.Logging;
 namespace TelroRex.Core.Infrastructure.Srsp;
-
-/// <summary>Startup HTTPS probe after SRSP connect + optional system proxy.</summary>
-public sealed record SrspStartupProbeResult(string Url, HttpStatusCode StatusCode);
 
 /// <summary>Applies system proxy and PAC routing helpers.</summary>
 internal static class SrspSystemProxyApplicator

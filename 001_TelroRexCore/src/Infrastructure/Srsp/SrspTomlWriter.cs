@@ -1984,7 +1984,7 @@ public static class SrspTomlWriter
 
     internal static bool IsTunBackedMode(ConnectionMode mode, ProxyModePolicy proxyModePolicy)
     {
-        return mode is ConnectionMode.Proxy or ConnectionMode.Auto or ConnectionMode.GameBoost;
+        return mode is ConnectionMode.Proxy or ConnectionMode.Vpn or ConnectionMode.SmartGameRouting;
     }
 
     private static TomlTable BuildDnsTable(SrspTomlInputs inputs)

@@ -32,4 +32,9 @@ public sealed class LocalTestVpnServerRepository : IVpnServerRepository
     /// </summary>
     public Task<VpnServerEntity?> GetBestServerAsync(CancellationToken cancellationToken = default) =>
         Task.FromResult<VpnServerEntity?>(_server);
+
+    public IReadOnlyList<VpnServerEntity>? GetCachedServers() => new[] { _server };
+
+    public Task<IReadOnlyList<VpnServerEntity>> RefreshServersAsync(CancellationToken cancellationToken = default) =>
+        GetAllServersAsync(cancellationToken);
 }
