@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 
 namespace TelroRex.Services.News;
@@ -13,12 +14,14 @@ namespace TelroRex.Services.News;
 public static class NewsFeedServiceExtensions
 {
     /// <summary>
-    /// The configuration argument is only null-checked; settings are later read from the
-    /// IConfiguration registered in the container, not from this argument.
+    /// Settings are read from the IConfiguration registered in the container; the argument is
+    /// registered only when none is yet.
     /// </summary>
     public static IServiceCollection AddNewsFeed(this IServiceCollection services, IConfiguration configuration)
     {
         if (configuration == null) throw new ArgumentNullException(nameof(configuration));
+        services.TryAddSingleton(configuration);
+        services.AddHttpClient(NewsHttpDownloader.ClientName);
 
         // Settings are built lazily on first resolve, so configuration must be registered before
         // anything asks for the news services.
@@ -45,7 +48,10 @@ public static class NewsFeedServiceExtensions
         // The provider list is fixed when first resolved; changing settings afterwards does not
         // add or remove providers until the container is rebuilt.
         services.AddSingleton<System.Collections.Generic.IEnumerable<INewsProvider>>(sp => BuildProviders(sp));
-        services.AddSingleton<NewsFeedService>();
+        // The constructor is internal, so the container is given a factory instead of activating it.
+        services.AddSingleton(sp => new NewsFeedService(sp.GetRequiredService<NewsFeedSettings>(), sp.GetRequiredService<ILogger<NewsFeedService>>(),
+            sp.GetRequiredService<NewsCacheFileStore>(), sp.GetRequiredService<ReleaseDateSnapshotStore>(),
+            sp.GetRequiredService<NewsHttpDownloader>(), sp.GetRequiredService<System.Collections.Generic.IEnumerable<INewsProvider>>()));
         services.AddSingleton(sp =>
         {
             var downloader = sp.GetRequiredService<NewsHttpDownloader>();
@@ -88,7 +94,7 @@ public static class NewsFeedServiceExtensions
                 var backendLogger = loggerFactory.CreateLogger<BackendUpcomingReleasesProvider>();
                 providers.Add(new BackendUpcomingReleasesProvider(
                     downloader: downloader,
-                    backendBase: backendUri,
+                    baseUrl: backendUri,
                     monthsAhead: cfg.BackendMonthsAhead,
                     maxItems: Math.Min(2000, Math.Max(cfg.MaxTotalItems, 200)),
                     logger: backendLogger));
@@ -111,7 +117,7 @@ public static class NewsFeedServiceExtensions
                 catalog,
                 cfg.MaxItemsPerProvider,
                 minSavingsPercent: cfg.DealsMinSavingsPercent,
-                maxDealsToCheck: null));
+                storeIdsAllow: null));
         }
 
         if (cfg.EnableEpic)

@@ -22,6 +22,20 @@ internal sealed class SteamMultiCurrencySpecialsProvider : INewsProvider
         ("cn", "CNY"),
     };
 
+    /// <summary>
+    /// Anticipated PC games whose Steam pages feed the upcoming cards; apps outside this set are
+    /// left to the release providers.
+    /// </summary>
+    internal static readonly HashSet<uint> TopUpcomingAppIds =
+    [
+        1030300, // Hollow Knight: Silksong
+        2868840, // Slay the Spire 2
+        1962700, // Subnautica 2
+        3065800, // Marathon
+        1285190, // Borderlands 4
+        1145350, // Hades II
+    ];
+
     public SteamMultiCurrencySpecialsProvider(
         NewsHttpDownloader downloader,
         string language,
