@@ -35,7 +35,7 @@ public sealed class ExeIconConverter : IValueConverter
 
         // Bundled pack URIs do not exist on disk, so they must load before the File.Exists check
         // below.
-        if (path.StartsWith("pack://application:,,,/ValreDor;component/Assets/icons/games/", StringComparison.Ordinal))
+        if (path.StartsWith("pack://application:,,,/TelroRex;component/Assets/icons/games/", StringComparison.Ordinal))
         {
             var packIcon = LoadRasterImage(path, size);
             // Only successful loads are cached, so a failed path is retried on the next

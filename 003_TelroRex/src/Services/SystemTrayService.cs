@@ -134,12 +134,8 @@ namespace TelroRex.Services
         // ------------------------------------------------------------------
         private void CreateTrayMenu()
         {
-            // Pass tray actions as Actions — no WinForms↔WPF coupling.
-            _trayMenu = new TrayMenuWindow(
-                _connectionManager,
-                onOpen:     () => DoOpen(),
-                onSettings: () => DoOpenSettings(),
-                onQuit:     () => DoQuit());
+            // The menu's events are the one path for every row, so each action runs once.
+            _trayMenu = new TrayMenuWindow(_connectionManager);
 
             _trayMenu.OpenRequested        += (_, _) => DoOpen();
             _trayMenu.SettingsRequested    += (_, _) => DoOpenSettings();

@@ -206,6 +206,7 @@ public sealed class ConnectionStatisticsViewModel : ViewModelBase
 
                 UpdateServerDisplay();
                 CurrentPing = _connectionManager.CurrentServer?.PingMilliseconds;
+                _ = RefreshPingAsync();
                 // Fire-and-forget fetch so the speed and endpoint fill in immediately instead of
                 // waiting for the first 2s tick.
                 _ = UpdateStatisticsAsync();
