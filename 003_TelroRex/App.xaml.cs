@@ -4,6 +4,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using TelroRex.Core.Application.Ports;
+using TelroRex.Core.Application.UseCases;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
 using TelroRex.ViewModels;
@@ -88,6 +89,9 @@ public partial class App : Application
         services.AddLogging(builder => builder
             .SetMinimumLevel(LogLevel.Information)
             .AddFile(Path.Combine(logDirectory, "telrorex-{Date}.log")));
+
+        // Core
+        services.AddSingleton<GetAvailableServersUseCase>();
 
         // App services
         services.AddSingleton<ILocalizationManager, LocalizationManager>();

@@ -305,14 +305,14 @@ namespace TelroRex.Services
 
                 var options = new ConnectionOptions
                 {
-                    ConnectionMode   = Core.Infrastructure.SingBox.ConnectionMode.SystemProxy,
+                    IsProxyMode      = true,
                     KillSwitchEnabled = _userSettings.KillSwitchEnabled,
                     ProxyModePolicy   = _userSettings.ProxyModePolicy,
                     ProxyDomains      = _userSettings.ProxyDomains,
                     ProxyYouTube      = _userSettings.ProxyYouTube,
                     ProxyTwitch       = _userSettings.ProxyTwitch,
                 };
-                var result = await _connectUseCase.ExecuteAsync(best.Id, options).ConfigureAwait(false);
+                var result = await _connectUseCase.ExecuteAsync(best, options).ConfigureAwait(false);
                 if (!result.IsSuccess) UI(ShowMainWindow);
             }
             catch (Exception ex)

@@ -18,6 +18,8 @@ public sealed record ConnectionOptions
     /// </summary>
     public ProxyModePolicy ProxyModePolicy { get; init; } = ProxyModePolicy.ProxyOnlyList;
 
+    public bool KillSwitchEnabled { get; init; }
+
     public bool ProxyYouTube { get; init; } = false;
 
     public bool ProxyTwitch { get; init; } = false;
