@@ -7,7 +7,10 @@ namespace TelroRex.Core.Application.Ports;
 /// </summary>
 public interface IFamilyRepository
 {
-    Task<FamilyAccountDto> GetFamilyAsync(CancellationToken cancellationToken = default);
+    /// <summary>
+    /// The account's family, or null when it has none yet.
+    /// </summary>
+    Task<FamilyAccountDto?> GetFamilyAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// maxMembers sets the member limit when the family is created.
     /// </summary>

@@ -20,7 +20,7 @@ internal static class ServerInventoryRequest
 
             try
             {
-                var response = await client.GetAsync("api/servers", timeoutCts.Token).ConfigureAwait(false);
+                var response = await client.GetAsync(ApiEndpoints.MeApi.Servers, timeoutCts.Token).ConfigureAwait(false);
                 return response;
             }
             catch (HttpRequestException ex) when (attempt == 0)

@@ -56,7 +56,7 @@ public sealed class SubscriptionApiRepository : ISubscriptionApiRepository
 
         try
         {
-            using var response = await _api.HttpClient.GetAsync("/me/subscription", cancellationToken).ConfigureAwait(false);
+            using var response = await _api.HttpClient.GetAsync(ApiEndpoints.MeApi.Subscription, cancellationToken).ConfigureAwait(false);
 
             // 402 must be checked before EnsureSuccessStatusCode, which would otherwise throw for
             // it.
