@@ -216,7 +216,7 @@ public sealed class BackendStub : IAsyncDisposable
             var domain = $"{server.Id}.edge-nodes.example";
             var expires = new[] { DateTime.UtcNow.AddHours(1), a.Plan!.Value.End }.Min();
             return Results.Ok(new ConnectReply(expires, "srsp",
-                new SrspBlock(server.Host, server.Port, a.Id.ToString(), "standard", domain, domain)));
+                new SrspBlock(server.Endpoint, server.Port, a.Id.ToString(), "standard", domain, domain)));
         });
 
         // Account: phone, devices
@@ -492,7 +492,7 @@ public sealed class BackendStub : IAsyncDisposable
             var watch = Stopwatch.StartNew();
             try
             {
-                await tcp.ConnectAsync(server.Host, server.Port, timeout.Token).ConfigureAwait(false);
+                await tcp.ConnectAsync(server.Endpoint, server.Port, timeout.Token).ConfigureAwait(false);
                 times.Add(watch.Elapsed.TotalMilliseconds);
             }
             catch (Exception ex) when (ex is SocketException or OperationCanceledException)

@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace TelroRex.Stubs.Backend;
 
 public sealed record ServerRow(
-    string Id, string Name, string Location, string CountryCode, string Host, int Port, int Priority,
+    string Id, string Name, string Location, string CountryCode, string Endpoint, int Port, int Priority,
     string Status, int? LoadPercentage, int? ActiveUsers, string[] Protocols, string? EgressCountryCode);
 
 public sealed record ServersReply(IReadOnlyList<ServerRow> Servers);
