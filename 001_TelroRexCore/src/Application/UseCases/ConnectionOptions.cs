@@ -21,4 +21,9 @@ public sealed record ConnectionOptions
     public bool ProxyYouTube { get; init; } = false;
 
     public bool ProxyTwitch { get; init; } = false;
+
+    /// <summary>
+    /// Game Boost part of the session, built by ConnectToServerUseCase; null when nothing is boosted.
+    /// </summary>
+    public GameBoostConfig? GameBoost { get; init; }
 }

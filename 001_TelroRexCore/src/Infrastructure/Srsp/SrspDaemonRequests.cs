@@ -1,9 +1,9 @@
 namespace TelroRex.Core.Infrastructure.Srsp;
 
 /// <summary>
-/// Starts <c>srsp_client --config {ConfigPath}</c>.
+/// Starts <c>srsp_client --config {ConfigPath}</c>, with <c>--pipe {PipeName}</c> when one is given.
 /// </summary>
-public sealed record SrspDaemonStartRequest(string ExecutablePath, string ConfigPath);
+public sealed record SrspDaemonStartRequest(string ExecutablePath, string ConfigPath, string? PipeName = null);
 
 public sealed class SrspDaemonExitedEventArgs : EventArgs
 {
