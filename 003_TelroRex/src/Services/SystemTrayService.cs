@@ -309,14 +309,13 @@ namespace TelroRex.Services
 
                 var options = new ConnectionOptions
                 {
-                    ConnectionMode   = Core.Infrastructure.SingBox.ConnectionMode.SystemProxy,
-                    KillSwitchEnabled = _userSettings.KillSwitchEnabled,
+                    IsProxyMode       = true,
                     ProxyModePolicy   = _userSettings.ProxyModePolicy,
                     ProxyDomains      = _userSettings.ProxyDomains,
                     ProxyYouTube      = _userSettings.ProxyYouTube,
                     ProxyTwitch       = _userSettings.ProxyTwitch,
                 };
-                var result = await _connectUseCase.ExecuteAsync(best.Id, options).ConfigureAwait(false);
+                var result = await _connectUseCase.ExecuteAsync(best, options).ConfigureAwait(false);
                 if (!result.IsSuccess) UI(ShowMainWindow);
             }
             catch (Exception ex)

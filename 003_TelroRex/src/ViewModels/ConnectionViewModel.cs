@@ -114,7 +114,7 @@ public sealed class ConnectionViewModel : ViewModelBase
         _lastState = e.NewState;
         ConnectionState = e.NewState.ToString();
         // The error text is shown only for Failed and cleared on every other state.
-        ErrorMessage = e.NewState == VpnConnectionState.Failed ? e.ErrorMessage : null;
+        ErrorMessage = e.NewState == VpnConnectionState.Error ? e.ErrorMessage : null;
         // ProxyAddress has no backing field, so it is raised by hand on every state change.
         OnPropertyChanged(nameof(ProxyAddress));
         // Disconnect can run from every state except Disconnected, so it is re-evaluated on every
@@ -135,7 +135,7 @@ public sealed class ConnectionViewModel : ViewModelBase
         TransportStatusSubtitle = _connectionManager.TransportHealth switch
         {
             SessionTransportHealth.Healthy => null,
-            SessionTransportHealth.Unstable => GetString("Status.Transport.Unstable"),
+            SessionTransportHealth.Suspect => GetString("Status.Transport.Unstable"),
             SessionTransportHealth.Degraded => GetString("Status.Transport.Degraded"),
             SessionTransportHealth.Recovering => GetString("Status.Transport.Recovering"),
             _ => null
@@ -156,7 +156,7 @@ public sealed class ConnectionViewModel : ViewModelBase
                 _notificationService.AddNotification(GetString("Notifications.ConnectionDisconnectedTitle"), GetString("Notifications.ConnectionDisconnectedMessage"));
                 break;
 
-            case VpnConnectionState.Failed:
+            case VpnConnectionState.Error:
                 _notificationService.AddNotification(
                     GetString("Notifications.ConnectionErrorTitle"),
                     string.IsNullOrWhiteSpace(e.ErrorMessage) ? GetString("Notifications.ConnectionErrorFallbackMessage") : e.ErrorMessage);

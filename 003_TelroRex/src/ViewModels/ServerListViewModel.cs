@@ -287,17 +287,17 @@ public sealed class ServerListViewModel : ViewModelBase
     /// <summary>
     /// Видны ли настройки доменов (только при DomainMatch).
     /// </summary>
-    public bool ProxyDomainsVisible => _isProxyMode && _proxyModePolicy == ProxyModePolicy.DomainMatch;
+    public bool ProxyDomainsVisible => _isProxyMode && _proxyModePolicy == ProxyModePolicy.ProxyOnlyList;
 
     /// <summary>
     /// Политика режима прокси: 0 = Все трафик, 1 = По домену.
     /// </summary>
     public int ProxyModePolicyIndex
     {
-        // Every value other than 1 maps to ProxyModePolicy.All, so an out-of-range index falls
+        // Every value other than 1 maps to ProxyModePolicy.ProxyAll, so an out-of-range index falls
         // back to All.
-        get => _proxyModePolicy == ProxyModePolicy.DomainMatch ? 1 : 0;
-        set => ProxyModePolicy = value == 1 ? ProxyModePolicy.DomainMatch : ProxyModePolicy.All;
+        get => _proxyModePolicy == ProxyModePolicy.ProxyOnlyList ? 1 : 0;
+        set => ProxyModePolicy = value == 1 ? ProxyModePolicy.ProxyOnlyList : ProxyModePolicy.ProxyAll;
     }
 
     /// <summary>
@@ -580,8 +580,7 @@ public sealed class ServerListViewModel : ViewModelBase
 
             var result = await _connectUseCase.ExecuteAsync(SelectedServer, new ConnectionOptions
             {
-                ConnectionMode = IsProxyMode ? ConnectionMode.Proxy : ConnectionMode.TUN,
-                KillSwitchEnabled = _userSettingsProvider.KillSwitchEnabled,
+                IsProxyMode = IsProxyMode,
                 ProxyDomains = proxyDomains,
                 ProxyModePolicy = ProxyModePolicy,
                 ProxyYouTube = _userSettingsProvider.ProxyYouTube,

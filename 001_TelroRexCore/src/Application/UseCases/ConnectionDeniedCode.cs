@@ -7,5 +7,6 @@ public enum ConnectionDeniedCode
 {
     UserBlocked,
     RateLimitExceeded,
+    MarathonUdpUnavailable,
     Other,
 }

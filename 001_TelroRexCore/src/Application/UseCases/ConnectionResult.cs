@@ -38,6 +38,11 @@ public sealed record ConnectionResult
     public ConnectionHealth ConnectionHealth { get; init; }
 
     /// <summary>
+    /// Why the backend refused the connect; null when it did not refuse.
+    /// </summary>
+    public ConnectionDeniedCode? DeniedCode { get; init; }
+
+    /// <summary>
     /// Creates a successful connection result.
     /// </summary>
     public static ConnectionResult Success(

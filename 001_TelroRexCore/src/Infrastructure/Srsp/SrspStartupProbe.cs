@@ -20,7 +20,7 @@ public sealed class SrspStartupProbe : ISrspStartupProbe
     /// <summary>
     /// Sends every request through the proxy; WebProxy would let loopback hosts bypass it.
     /// </summary>
-    private sealed class MixedListenProxy(Uri address) : IWebProxy
+    internal sealed class MixedListenProxy(Uri address) : IWebProxy
     {
         public ICredentials? Credentials { get; set; }
 
