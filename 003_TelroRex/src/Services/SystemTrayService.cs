@@ -305,8 +305,7 @@ namespace TelroRex.Services
 
                 var options = new ConnectionOptions
                 {
-                    IsProxyMode      = true,
-                    KillSwitchEnabled = _userSettings.KillSwitchEnabled,
+                    IsProxyMode       = true,
                     ProxyModePolicy   = _userSettings.ProxyModePolicy,
                     ProxyDomains      = _userSettings.ProxyDomains,
                     ProxyYouTube      = _userSettings.ProxyYouTube,

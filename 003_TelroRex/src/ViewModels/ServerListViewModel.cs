@@ -581,7 +581,6 @@ public sealed class ServerListViewModel : ViewModelBase
             var result = await _connectUseCase.ExecuteAsync(SelectedServer, new ConnectionOptions
             {
                 IsProxyMode = IsProxyMode,
-                KillSwitchEnabled = _userSettingsProvider.KillSwitchEnabled,
                 ProxyDomains = proxyDomains,
                 ProxyModePolicy = ProxyModePolicy,
                 ProxyYouTube = _userSettingsProvider.ProxyYouTube,

@@ -18,9 +18,12 @@ public sealed record ConnectionOptions
     /// </summary>
     public ProxyModePolicy ProxyModePolicy { get; init; } = ProxyModePolicy.ProxyOnlyList;
 
-    public bool KillSwitchEnabled { get; init; }
-
     public bool ProxyYouTube { get; init; } = false;
 
     public bool ProxyTwitch { get; init; } = false;
+
+    /// <summary>
+    /// Game Boost part of the session, built by ConnectToServerUseCase; null when nothing is boosted.
+    /// </summary>
+    public GameBoostConfig? GameBoost { get; init; }
 }
