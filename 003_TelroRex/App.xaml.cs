@@ -4,7 +4,13 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using TelroRex.Core.Application.Ports;
+using TelroRex.Core.Application.Services;
 using TelroRex.Core.Application.UseCases;
+using TelroRex.Core.Domain.Repositories;
+using TelroRex.Core.Infrastructure.Api;
+using TelroRex.Core.Infrastructure.Security;
+using TelroRex.Core.Infrastructure.Settings;
+using TelroRex.Core.Infrastructure.Srsp;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
 using TelroRex.ViewModels;
@@ -90,8 +96,39 @@ public partial class App : Application
             .SetMinimumLevel(LogLevel.Information)
             .AddFile(Path.Combine(logDirectory, "telrorex-{Date}.log")));
 
-        // Core
+        // Core: the backend client
+        services.Configure<VpnApiOptions>(configuration.GetSection("VpnApi"));
+        services.AddSingleton<ISecureTokenStorage>(_ => new SecureTokenStorage());
+        services.AddSingleton<IAuthRefreshCoordinator, AuthRefreshCoordinator>();
+        services.AddSingleton<ApiHttpClient>();
+        services.AddSingleton<IApiAuthContext>(sp => sp.GetRequiredService<ApiHttpClient>());
+        services.AddSingleton<IServerTimeProvider>(sp => sp.GetRequiredService<ApiHttpClient>());
+        services.AddSingleton<VpnApiService>();
+        foreach (var port in new[]
+                 {
+                     typeof(IVpnServerRepository), typeof(IConnectionRepository), typeof(IAccountRepository),
+                     typeof(IDeviceManagementRepository), typeof(IFamilyRepository), typeof(IParentalControlsRepository),
+                     typeof(IUserPreferencesRepository), typeof(ISplitTrafficRepository), typeof(IGameBoostRepository),
+                     typeof(ITrafficTelemetryReporter),
+                 })
+            services.AddSingleton(port, sp => sp.GetRequiredService<VpnApiService>());
+        services.AddSingleton<ISubscriptionApiRepository, SubscriptionApiRepository>();
+        services.AddSingleton<SubscriptionService>();
+        services.AddSingleton<ISubscriptionService>(sp => sp.GetRequiredService<SubscriptionService>());
+        services.AddSingleton<ISubscriptionGate>(sp => sp.GetRequiredService<SubscriptionService>());
+        services.AddSingleton<AuthenticateUserUseCase>();
         services.AddSingleton<GetAvailableServersUseCase>();
+
+        // Core: the SRSP engine and connect
+        services.Configure<SrspOptions>(configuration.GetSection("Srsp"));
+        services.AddSingleton<IUserSettingsProvider>(_ => UserSettingsProvider.Load());
+        services.AddSingleton<ISrspDaemonProcess, SrspDaemonProcess>();
+        services.AddSingleton<ISrspControlPipeClient, SrspControlPipeClient>();
+        services.AddSingleton<ISrspStartupProbe, SrspStartupProbe>();
+        services.AddSingleton<ISrspTunReadinessProbe, SrspTunReadinessProbe>();
+        services.AddSingleton<IVpnConnectionManager, SrspSessionManager>();
+        services.AddSingleton<IGameBoostConfigBuilder, GameBoostConfigBuilder>();
+        services.AddSingleton<ConnectToServerUseCase>();
 
         // App services
         services.AddSingleton<ILocalizationManager, LocalizationManager>();
