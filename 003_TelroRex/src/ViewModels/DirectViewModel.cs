@@ -116,7 +116,7 @@ public sealed class DirectViewModel : ViewModelBase, IDisposable
     /// </summary>
     private static DirectOptions Recommended(DirectOptions options) => options with
     {
-        Profile = DirectProfile.Recommended,
+        Profile = DirectProfile.Balanced,
         HandleHttp = true,
         HandleQuic = true,
         UseManualSettings = false,
