@@ -11,8 +11,9 @@
 //     "addresses_checked","attempts","attempts_passed"}],"reference_dns_used"}]}}
 //   Targets come in request order. Each has the tests dns, ip_reachability, tcp, tls, http, quic, plus
 //   dns_reference with reference_dns and tls12, tls13 with full_scan. dns is a real lookup (the given
-//   addresses, when any, are used for the connects instead); ip_reachability connects to every address
-//   (at most 4) on port 443, tcp to the first that answers; tls/tls12/tls13 make a TLS handshake there
+//   addresses, when any, are used for the connects instead; a name under "localhost." is 127.0.0.1,
+//   as RFC 6761 asks); ip_reachability connects to every address (at most 4) on port 443, tcp to
+//   the first that answers; tls/tls12/tls13 make a TLS handshake there
 //   with the host as SNI and send a GET request; http (only with "http") sends a GET request on
 //   port 80. Each step waits at most 3 s and within budget_ms. quic and dns_reference are not done by
 //   the stand-in: skipped, "protocol_unsupported" (or "disabled" when not asked for).
@@ -88,7 +89,9 @@ public static class Diagnostics
             IPAddress[] found = [];
             tests.Add(await probe.RunAsync("dns", async (timeout, step) =>
             {
-                found = (await Dns.GetHostAddressesAsync(host, timeout)).Take(4).ToArray();
+                // Names under "localhost." are the loopback address, as RFC 6761 asks of resolvers.
+                found = host.EndsWith(".localhost", StringComparison.Ordinal) ? [IPAddress.Loopback]
+                    : (await Dns.GetHostAddressesAsync(host, timeout)).Take(4).ToArray();
                 step.Addresses = found.Length;
                 if (found.Length == 0) step.Fail("failed", "no_address");
             }));

@@ -2,8 +2,8 @@
 // what it is given, answers diagnostic requests for real, and otherwise stays up until stopped.
 //
 // Contract (read from DirectArguments.Build and DirectDiagnosticsService in TelroRex.Core):
-// - Started as `valredor-direct` (valredor-direct.exe on Windows) from the runtime directory,
-//   which is also its working directory.
+// - Started as valredor-direct.exe (on every system: the build copies the apphost to that name)
+//   from the runtime directory, which is also its working directory.
 // - Diagnostic mode: `--diagnostic-file=<path to request.json>`. It prints the line `ready` on
 //   stdout, reads the request, and prints its one reply as a single JSON line on stdout, then exits
 //   0. The reply carries the request's "id" beside the fields DirectDiagnosticsService reads

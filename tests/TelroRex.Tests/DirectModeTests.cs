@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using TelroRex.Core.Application.Ports;
 using TelroRex.Core.Infrastructure.Direct;
 
@@ -28,6 +30,32 @@ public sealed class DirectModeTests : IDisposable
         new(runtime, new WindowsDirectBackend(), Path.Combine(_temp, "session"));
 
     [Fact]
+    public async Task A_check_reports_each_host_in_request_order_with_what_the_helper_met()
+    {
+        // The helper connects on port 443: a listener there that closes each connection at once
+        // answers TCP but fails the TLS handshake. The second name resolves nowhere.
+        using var listener = new TcpListener(IPAddress.Loopback, 443);
+        listener.Start();
+        _ = Task.Run(async () => { while (true) (await listener.AcceptSocketAsync()).Dispose(); });
+        var diagnostics = new DirectDiagnosticsService(HelperRuntime(), new WindowsDirectDiagnosticBackend(), _temp);
+
+        var result = await diagnostics.ProbeAsync(["up.localhost", "nothing.invalid"], http: false, quic: false, 10_000);
+
+        Assert.Equal(["up.localhost", "nothing.invalid"], result.Report!.Targets.Select(target => target.Host));
+        string Met(int target, string kind)
+        {
+            var test = result.Report.Targets[target].Tests.Single(test => test.Kind == kind);
+            return $"{test.Status} {test.Reason}";
+        }
+        Assert.Equal(("ok ", "ok ", "failed handshake_failed", "skipped disabled"),
+            (Met(0, "dns"), Met(0, "tcp"), Met(0, "tls"), Met(0, "http")));
+        Assert.StartsWith("failed ", Met(1, "dns"));
+        Assert.Equal("skipped dns_failed", Met(1, "tcp"));
+        Assert.False(result.AllRequestedPassed);
+        Assert.False(result.NoUsableTargets);
+    }
+
+    [Fact]
     public async Task Direct_mode_starts_runs_reloads_and_stops()
     {
         using var service = Service(HelperRuntime());
@@ -42,7 +70,7 @@ public sealed class DirectModeTests : IDisposable
         var reloaded = new DirectOptions { Profile = DirectProfile.Compatibility, Domains = "example.org" };
         await service.ReloadAsync(reloaded);
         Assert.Equal(DirectModeState.Running, service.Snapshot.State);
-        Assert.Equal(reloaded, service.Options);
+        Assert.Equal(DirectArguments.ValidateOptions(reloaded), service.Options);
         Assert.Equal("example.org\n", File.ReadAllText(Path.Combine(_temp, "session", "domains.txt")));
 
         await service.StopAsync();
@@ -54,9 +82,11 @@ public sealed class DirectModeTests : IDisposable
     public async Task A_bad_domain_list_is_refused_and_nothing_starts()
     {
         using var service = Service(HelperRuntime());
-        var error = await Assert.ThrowsAsync<DirectModeException>(() =>
+        var start = await Assert.ThrowsAsync<DirectModeException>(() =>
             service.StartAsync(new DirectOptions { Domains = "youtube.com\nnot a domain" }));
-        Assert.Equal("invalid_domains", error.Code);
+        var check = await Assert.ThrowsAsync<DirectModeException>(() =>
+            new DirectDiagnosticsService(HelperRuntime(), new WindowsDirectDiagnosticBackend(), _temp).ProbeAsync(["youtube.com", "-bad-.com"], true, false));
+        Assert.Equal(("invalid_domains", "invalid_domains"), (start.Code, check.Code));
         Assert.Equal(DirectModeState.Stopped, service.Snapshot.State);
     }
 

@@ -6,8 +6,7 @@ namespace TelroRex.Core.Infrastructure.Direct;
 
 /// <summary>
 /// The valredor-direct helper as a child process. It reads the helper's stdout line by line: the
-/// ready signal of the running mode, and the JSON replies that carry a request id. Closing the
-/// helper's stdin asks it to stop.
+/// ready signal of the running mode, and the JSON replies that carry a request id.
 /// </summary>
 public sealed class WindowsDirectChild : IDirectChild
 {
@@ -46,7 +45,6 @@ public sealed class WindowsDirectChild : IDirectChild
             WorkingDirectory = workDir,
             UseShellExecute = false,
             CreateNoWindow = true,
-            RedirectStandardInput = true,
             RedirectStandardOutput = true
         };
         foreach (var arg in args) info.ArgumentList.Add(arg);
@@ -67,8 +65,8 @@ public sealed class WindowsDirectChild : IDirectChild
     public void StopOwnedProcess()
     {
         if (_process.HasExited) return;
-        try { _process.StandardInput.Close(); } catch (IOException) { }
-        if (!_process.WaitForExit(3_000)) _process.Kill(entireProcessTree: true);
+        _process.Kill(entireProcessTree: true);
+        _process.WaitForExit();
     }
 
     public void Dispose() => _process.Dispose();
