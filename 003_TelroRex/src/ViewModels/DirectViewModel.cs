@@ -84,7 +84,7 @@ public sealed class DirectViewModel : ViewModelBase, IDisposable
             IOException or UnauthorizedAccessException or JsonException or
             DirectModeException or ArgumentException) { }
         StartCommand = new AsyncRelayCommand(StartAsync,
-            () => !_busy && !_service.IsActive);
+            () => !_busy && !_service.IsActive && !VpnActive);
         StopCommand = new AsyncRelayCommand(StopAsync,
             () => _service.IsActive);
         InsertExampleCommand = new RelayCommand(InsertExample, () => CanEdit);

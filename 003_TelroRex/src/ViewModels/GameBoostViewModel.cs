@@ -458,7 +458,7 @@ public sealed class GameBoostViewModel : ViewModelBase
         try
         {
             var target = BuildTargetAppsForMeasurement();
-            var result = await _getAiRouteUseCase.ExecuteAsync(target, includeAlternatives: true).ConfigureAwait(true);
+            var result = await _getAiRouteUseCase.ExecuteAsync(target, preferLowestPing: true).ConfigureAwait(true);
             if (!result.IsSuccess)
             {
                 HandleSubscriptionOrError(result.ErrorMessage, "Failed to get recommendation.");

@@ -22,6 +22,9 @@ public sealed class MainViewModel : ViewModelBase
 
     public MainViewModel(
         HomeViewModel home,
+        SplitTrafficViewModel splitTraffic,
+        GameBoostViewModel gameBoost,
+        DirectViewModel direct,
         NotificationService notificationService,
         ISubscriptionService subscriptionService,
         ILocalizationManager localizationManager,
@@ -29,6 +32,9 @@ public sealed class MainViewModel : ViewModelBase
         ILogger<MainViewModel> logger)
     {
         Home = home ?? throw new ArgumentNullException(nameof(home));
+        SplitTraffic = splitTraffic ?? throw new ArgumentNullException(nameof(splitTraffic));
+        GameBoost = gameBoost ?? throw new ArgumentNullException(nameof(gameBoost));
+        Direct = direct ?? throw new ArgumentNullException(nameof(direct));
         ArgumentNullException.ThrowIfNull(notificationService);
         _subscriptionService = subscriptionService ?? throw new ArgumentNullException(nameof(subscriptionService));
         ArgumentNullException.ThrowIfNull(localizationManager);
@@ -39,13 +45,35 @@ public sealed class MainViewModel : ViewModelBase
         NavigateToHomeCommand = new RelayCommand(() => NavigateTo(Home));
         Home.Servers.SetOpenUpgradeLinkCommand(new RelayCommand(() => ExternalUrlService.OpenManageSubscription(configuration)));
 
+        // Split traffic and Game Boost open from the server list and return there; Direct from the
+        // sidebar. Split traffic loads its servers and saved choice each time it opens.
+        NavigateToGameBoostCommand = new RelayCommand(OpenGameBoost);
+        NavigateToDirectCommand = new RelayCommand(() => NavigateTo(Direct));
+        Home.Servers.GameBoostRequested += (_, _) => OpenGameBoost();
+        Home.Servers.SplitTrafficRequested += (_, _) =>
+        {
+            NavigateTo(SplitTraffic);
+            SplitTraffic.LoadConfigCommand.Execute(null);
+        };
+        SplitTraffic.BackRequested += (_, _) => NavigateTo(Home);
+        GameBoost.BackRequested += (_, _) => NavigateTo(Home);
+
         // Texts built in code (the transport subtitle) follow a language switch.
         localizationManager.CultureChanged += (_, _) => UiDispatcher.BeginInvoke(Home.Connection.OnUiCultureChanged);
+
+        if (NavigateToSettingsCommand is { } openSettings)
+            GameBoost.SetOpenSettingsForAuthCommand(openSettings);
 
         NavigateTo(Home);
     }
 
     public HomeViewModel Home { get; }
+
+    public SplitTrafficViewModel SplitTraffic { get; }
+
+    public GameBoostViewModel GameBoost { get; }
+
+    public DirectViewModel Direct { get; }
 
     /// <summary>The toasts MainWindow shows.</summary>
     public ObservableCollection<AppNotification> Notifications { get; }
@@ -57,13 +85,25 @@ public sealed class MainViewModel : ViewModelBase
         private set
         {
             if (Set(ref _currentView, value))
+            {
                 OnPropertyChanged(nameof(IsHomeActive));
+                OnPropertyChanged(nameof(IsGameBoostActive));
+                OnPropertyChanged(nameof(IsDirectActive));
+            }
         }
     }
 
     public bool IsHomeActive => ReferenceEquals(_currentView, Home);
 
+    public bool IsGameBoostActive => ReferenceEquals(_currentView, GameBoost);
+
+    public bool IsDirectActive => ReferenceEquals(_currentView, Direct);
+
     public ICommand NavigateToHomeCommand { get; }
+
+    public ICommand NavigateToGameBoostCommand { get; }
+
+    public ICommand NavigateToDirectCommand { get; }
 
     /// <summary>
     /// Opens Settings from the tray and the sign-in prompts; null while no Settings screen is in
@@ -95,6 +135,14 @@ public sealed class MainViewModel : ViewModelBase
         Home.Servers.SetRequiresAuthorization(subscription is null || !subscription.IsActive());
         Home.Servers.SetCanUseProxyMode(subscription?.HasProxyAccess() == true);
         Home.Servers.SetCanUseGameBoost(subscription?.HasGameBoostAccess() == true);
+        GameBoost.SetRequiresAuthorization(subscription is null || !subscription.IsActive());
+        GameBoost.SetCanApplyGameBoost(subscription?.HasGameBoostAccess() == true);
+    }
+
+    private void OpenGameBoost()
+    {
+        NavigateTo(GameBoost);
+        _ = GameBoost.EnsureLoadedAsync();
     }
 
     /// <summary>

@@ -91,7 +91,11 @@ public sealed class SplitTrafficViewModel : ViewModelBase
     public bool IsLoading
     {
         get => _isLoading;
-        private set => Set(ref _isLoading, value);
+        private set
+        {
+            if (Set(ref _isLoading, value))
+                SaveConfigCommand.NotifyCanExecuteChanged();
+        }
     }
 
     /// <summary>
@@ -185,7 +189,11 @@ public sealed class SplitTrafficViewModel : ViewModelBase
     public bool ShowUpgradeMessage
     {
         get => _showUpgradeMessage;
-        private set => Set(ref _showUpgradeMessage, value);
+        private set
+        {
+            if (Set(ref _showUpgradeMessage, value))
+                SaveConfigCommand.NotifyCanExecuteChanged();
+        }
     }
 
     /// <summary>
@@ -289,9 +297,8 @@ public sealed class SplitTrafficViewModel : ViewModelBase
 
     private bool CanExecuteSave()
     {
-        // Saving stays blocked during a load or save and after a subscription error. Both inputs
-        // change through private setters that never call NotifyCanExecuteChanged. The button state
-        // only refreshes when IsEnabled or one of the server-ID setters fires.
+        // Saving stays blocked during a load or save and after a subscription error. Both setters
+        // refresh the button state when they change.
         return !IsLoading && !ShowUpgradeMessage;
     }
 
