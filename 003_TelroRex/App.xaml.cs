@@ -4,9 +4,13 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using TelroRex.Core.Application.Ports;
+using TelroRex.Core.Application.Services;
 using TelroRex.Core.Application.UseCases;
+using TelroRex.Core.Infrastructure.Direct;
+using TelroRex.Core.Infrastructure.Windows;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
+using TelroRex.Services.Subscription;
 using TelroRex.ViewModels;
 
 namespace TelroRex;
@@ -107,6 +111,25 @@ public partial class App : Application
         services.AddSingleton<ConnectionViewModel>();
         services.AddSingleton<ServerListViewModel>();
         services.AddSingleton<HomeViewModel>();
+
+        // Split traffic, Game Boost and Direct: their use cases, games, relay choice and the Direct
+        // helper (Direct:RuntimeDirectory, beside the app by default)
+        services.AddSingleton<ISubscriptionErrorDetector, SubscriptionErrorDetector>();
+        services.AddSingleton<IGameDiscoveryService, GameDiscoveryService>();
+        services.AddSingleton<IGameServerSelector, GameServerSelector>();
+        services.AddSingleton<IGameBoostConfigBuilder, GameBoostConfigBuilder>();
+        services.AddSingleton<GetSplitTrafficConfigUseCase>();
+        services.AddSingleton<SaveSplitTrafficConfigUseCase>();
+        services.AddSingleton<MeasureBoostUseCase>();
+        services.AddSingleton<GetBoostAiRouteUseCase>();
+        services.AddSingleton<IDirectRuntime>(_ => new DirectRuntime(configuration["Direct:RuntimeDirectory"] ?? "direct"));
+        services.AddSingleton<IDirectModeService>(sp => new DirectModeService(sp.GetRequiredService<IDirectRuntime>(), new WindowsDirectBackend()));
+        services.AddSingleton<IDirectDiagnosticsService>(sp => new DirectDiagnosticsService(sp.GetRequiredService<IDirectRuntime>(), new WindowsDirectDiagnosticBackend()));
+        services.AddSingleton<SplitTrafficViewModel>();
+        services.AddSingleton<GameBoostViewModel>();
+        services.AddSingleton(sp => new DirectViewModel(sp.GetRequiredService<IDirectModeService>(),
+            sp.GetRequiredService<IVpnConnectionManager>(), sp.GetRequiredService<ILocalizationManager>(),
+            preferencesPath: null, sp.GetRequiredService<IDirectDiagnosticsService>()));
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<MainWindow>();
     }
