@@ -8,11 +8,15 @@ using TelroRex.Core.Application.Services;
 using TelroRex.Core.Application.UseCases;
 using TelroRex.Core.Domain.Repositories;
 using TelroRex.Core.Infrastructure.Api;
+using TelroRex.Core.Infrastructure.Boost;
 using TelroRex.Core.Infrastructure.Security;
 using TelroRex.Core.Infrastructure.Settings;
 using TelroRex.Core.Infrastructure.Srsp;
+using TelroRex.Core.Infrastructure.Direct;
+using TelroRex.Core.Infrastructure.Windows;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
+using TelroRex.Services.Subscription;
 using TelroRex.ViewModels;
 
 namespace TelroRex;
@@ -127,7 +131,6 @@ public partial class App : Application
         services.AddSingleton<ISrspStartupProbe, SrspStartupProbe>();
         services.AddSingleton<ISrspTunReadinessProbe, SrspTunReadinessProbe>();
         services.AddSingleton<IVpnConnectionManager, SrspSessionManager>();
-        services.AddSingleton<IGameBoostConfigBuilder, GameBoostConfigBuilder>();
         services.AddSingleton<ConnectToServerUseCase>();
 
         // App services
@@ -144,6 +147,26 @@ public partial class App : Application
         services.AddSingleton<ConnectionViewModel>();
         services.AddSingleton<ServerListViewModel>();
         services.AddSingleton<HomeViewModel>();
+
+        // Split traffic, Game Boost and Direct: their use cases, games, relay choice and the Direct
+        // helper (Direct:RuntimeDirectory, beside the app by default)
+        services.AddSingleton<ISubscriptionErrorDetector, SubscriptionErrorDetector>();
+        services.AddSingleton<IGameDiscoveryService, GameDiscoveryService>();
+        services.AddSingleton<IGameServerSelector, GameServerSelector>();
+        services.AddSingleton<IGameBoostConfigBuilder, GameBoostConfigBuilder>();
+        services.AddSingleton<GetSplitTrafficConfigUseCase>();
+        services.AddSingleton<SaveSplitTrafficConfigUseCase>();
+        services.AddSingleton<ILocalProbeEngine, TcpLocalProbeEngine>();
+        services.AddSingleton<MeasureBoostUseCase>();
+        services.AddSingleton<GetBoostAiRouteUseCase>();
+        services.AddSingleton<IDirectRuntime>(_ => new DirectRuntime(configuration["Direct:RuntimeDirectory"] ?? "direct"));
+        services.AddSingleton<IDirectModeService>(sp => new DirectModeService(sp.GetRequiredService<IDirectRuntime>(), new WindowsDirectBackend()));
+        services.AddSingleton<IDirectDiagnosticsService>(sp => new DirectDiagnosticsService(sp.GetRequiredService<IDirectRuntime>(), new WindowsDirectDiagnosticBackend()));
+        services.AddSingleton<SplitTrafficViewModel>();
+        services.AddSingleton<GameBoostViewModel>();
+        services.AddSingleton(sp => new DirectViewModel(sp.GetRequiredService<IDirectModeService>(),
+            sp.GetRequiredService<IVpnConnectionManager>(), sp.GetRequiredService<ILocalizationManager>(),
+            preferencesPath: null, sp.GetRequiredService<IDirectDiagnosticsService>()));
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<MainWindow>();
     }
