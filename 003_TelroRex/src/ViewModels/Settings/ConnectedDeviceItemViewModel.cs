@@ -1,4 +1,3 @@
-using TelroRex.ViewModels.Pages;
 using TelroRex.Core.Application.DTOs;
 
 namespace TelroRex.ViewModels.Settings;

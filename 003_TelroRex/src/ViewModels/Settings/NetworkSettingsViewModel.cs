@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using CommunityToolkit.Mvvm.Input;
 using TelroRex.Core.Application.Ports;
 using TelroRex.Core.Domain.Repositories;
@@ -185,7 +186,8 @@ public sealed class NetworkSettingsViewModel : ViewModelBase
                     path.Label.Length > 0 ? char.ToUpperInvariant(path.Label[0]).ToString() : "?",
                     statusText,
                     detail,
-                    path.IsHealthy));
+                    path.IsHealthy,
+                    string.Empty));
             }
 
             _pathCheckReport = report.RawJson;
@@ -247,7 +249,7 @@ public sealed class NetworkSettingsViewModel : ViewModelBase
         private set => Set(ref _dpiDiagnosticLoadingMessage, value);
     }
 
-    public bool DpiDiagnosticIsSuccess => _lastDpiVerdict == DpiDiagnosticVerdict.Clean;
+    public bool DpiDiagnosticIsSuccess => _lastDpiVerdict == DpiDiagnosticVerdict.NoFilteringDetected;
 
     /// <summary>
     /// A null verdict, meaning not run or running, counts as neither success nor failure.

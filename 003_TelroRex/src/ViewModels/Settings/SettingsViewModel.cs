@@ -1,8 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TelroRex.Core.Models;
-using TelroRex.Core.Services;
-using TelroRex.Presentation.Services;
 using Microsoft.Extensions.Logging;
 
 namespace TelroRex.ViewModels.Settings;
