@@ -305,7 +305,7 @@ namespace TelroRex.Services
 
                 var options = new ConnectionOptions
                 {
-                    IsProxyMode      = true,
+                    IsProxyMode       = true,
                     KillSwitchEnabled = _userSettings.KillSwitchEnabled,
                     ProxyModePolicy   = _userSettings.ProxyModePolicy,
                     ProxyDomains      = _userSettings.ProxyDomains,
