@@ -1,13 +1,21 @@
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using TelroRex.Core.Application.Ports;
+using TelroRex.Core.Application.Services;
 using TelroRex.Core.Application.UseCases;
+using TelroRex.Core.Domain.Entities;
+using TelroRex.Core.Infrastructure.Api;
+using TelroRex.Core.Infrastructure.Security;
+using TelroRex.Core.Infrastructure.Settings;
+using TelroRex.Core.Infrastructure.Srsp;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
 using TelroRex.ViewModels;
+using TelroRex.ViewModels.Settings;
 
 namespace TelroRex;
 
@@ -93,6 +101,32 @@ public partial class App : Application
         // Core
         services.AddSingleton<GetAvailableServersUseCase>();
 
+        // Core: the backend client (sign-in, account, devices, family, parental, preferences)
+        services.Configure<VpnApiOptions>(configuration.GetSection("VpnApi"));
+        services.AddSingleton<ISecureTokenStorage, SecureTokenStorage>();
+        services.AddSingleton<IAuthRefreshCoordinator, AuthRefreshCoordinator>();
+        services.AddSingleton<ApiHttpClient>();
+        services.AddSingleton<IApiAuthContext>(sp => sp.GetRequiredService<ApiHttpClient>());
+        services.AddSingleton<IServerTimeProvider>(sp => sp.GetRequiredService<ApiHttpClient>());
+        services.AddSingleton<VpnApiService>();
+        foreach (var port in typeof(VpnApiService).GetInterfaces())
+            services.AddSingleton(port, sp => sp.GetRequiredService<VpnApiService>());
+        services.AddSingleton<ISubscriptionApiRepository, SubscriptionApiRepository>();
+        services.AddSingleton<SubscriptionService>();
+        services.AddSingleton<ISubscriptionService>(sp => sp.GetRequiredService<SubscriptionService>());
+        services.AddSingleton<ISubscriptionGate>(sp => sp.GetRequiredService<SubscriptionService>());
+        services.AddSingleton<AuthenticateUserUseCase>();
+
+        // Core: the SRSP engine
+        services.Configure<SrspOptions>(configuration.GetSection("Srsp"));
+        services.AddSingleton<IUserSettingsProvider>(_ => UserSettingsProvider.Load());
+        services.AddSingleton<ISrspDaemonProcess, SrspDaemonProcess>();
+        services.AddSingleton<ISrspControlPipeClient, SrspControlPipeClient>();
+        services.AddSingleton<ISrspStartupProbe, SrspStartupProbe>();
+        services.AddSingleton<ISrspTunReadinessProbe, SrspTunReadinessProbe>();
+        services.AddSingleton<IVpnConnectionManager, SrspSessionManager>();
+        services.AddSingleton<ConnectToServerUseCase>();
+
         // App services
         services.AddSingleton<ILocalizationManager, LocalizationManager>();
         services.AddSingleton<NotificationService>();
@@ -101,12 +135,26 @@ public partial class App : Application
         services.AddSingleton<ISubscriptionCacheStorage, SubscriptionCacheFileStorage>();
         services.AddSingleton<SystemTrayService>();
         services.AddSingleton<SupportReplyNotificationService>();
+        services.AddSingleton<ILanguagePreferenceStorage, LanguagePreferenceFileStorage>();
+        services.AddSingleton<IProxyStreamingReconnectService, ProxyStreamingReconnectService>();
 
         // Screens and the shell
         services.AddSingleton<ConnectionStatisticsViewModel>();
         services.AddSingleton<ConnectionViewModel>();
         services.AddSingleton<ServerListViewModel>();
         services.AddSingleton<HomeViewModel>();
+        services.AddSingleton<LoginViewModel>();
+        services.AddSingleton<ConnectionSettingsViewModel>();
+        services.AddSingleton<AccountSettingsViewModel>();
+        services.AddSingleton<DevicesViewModel>();
+        services.AddSingleton<FamilySettingsViewModel>();
+        services.AddSingleton<ParentalControlsViewModel>();
+        services.AddSingleton(sp =>
+        {
+            var languages = Language.GetAllLanguages();
+            var current = languages.FirstOrDefault(l => l.Code == CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) ?? languages[0];
+            return ActivatorUtilities.CreateInstance<SettingsViewModel>(sp, languages, current);
+        });
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<MainWindow>();
     }

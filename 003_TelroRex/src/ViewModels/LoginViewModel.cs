@@ -390,7 +390,7 @@ public sealed class LoginViewModel : ViewModelBase
     /// Reports progress through AutoLoginStatus and raises LoginSuccessful after a one-second pause
     /// on success; any failure just clears the status.
     /// </summary>
-    private async Task TryRestoreSessionAsync()
+    public async Task TryRestoreSessionAsync()
     {
         try
         {

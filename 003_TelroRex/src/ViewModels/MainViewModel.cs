@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using TelroRex.Core.Application.Ports;
+using TelroRex.Core.Application.UseCases;
 using TelroRex.Core.Domain.Entities;
 using TelroRex.Services;
 using TelroRex.Utilities;
@@ -17,11 +18,17 @@ namespace TelroRex.ViewModels;
 public sealed class MainViewModel : ViewModelBase
 {
     private readonly ISubscriptionService _subscriptionService;
+    private readonly AuthenticateUserUseCase _authenticateUseCase;
     private readonly ILogger<MainViewModel> _logger;
     private object? _currentView;
 
     public MainViewModel(
         HomeViewModel home,
+        LoginViewModel login,
+        SettingsViewModel settings,
+        AuthenticateUserUseCase authenticateUseCase,
+        IApiAuthContext authContext,
+        ILanguagePreferenceStorage languageStorage,
         NotificationService notificationService,
         ISubscriptionService subscriptionService,
         ILocalizationManager localizationManager,
@@ -42,10 +49,46 @@ public sealed class MainViewModel : ViewModelBase
         // Texts built in code (the transport subtitle) follow a language switch.
         localizationManager.CultureChanged += (_, _) => UiDispatcher.BeginInvoke(Home.Connection.OnUiCultureChanged);
 
-        NavigateTo(Home);
+        // Sign-in: the Login screen until a session exists; Settings' Account section embeds the
+        // same view model. Logging out or a session revoked by the backend returns to it.
+        Login = login ?? throw new ArgumentNullException(nameof(login));
+        Settings = settings ?? throw new ArgumentNullException(nameof(settings));
+        _authenticateUseCase = authenticateUseCase ?? throw new ArgumentNullException(nameof(authenticateUseCase));
+        NavigateToSettingsCommand = new RelayCommand(() => NavigateTo(Settings));
+        Home.Servers.SetOpenSettingsForAuthCommand(new RelayCommand(() =>
+        {
+            Settings.ActiveSection = SettingsViewModel.SettingsSection.Account;
+            NavigateTo(Settings);
+        }));
+        Settings.SetAccountLoginViewModel(Login);
+        Login.LoginSuccessful += async (_, _) =>
+        {
+            Settings.SetHasValidSession(true);
+            NavigateTo(Home);
+            await InitializeGatesAsync().ConfigureAwait(true);
+        };
+        Settings.Account.LogoutRequested += async (_, _) =>
+        {
+            await _authenticateUseCase.LogoutAsync("logout.user").ConfigureAwait(true);
+            ShowSignedOut();
+        };
+        ArgumentNullException.ThrowIfNull(authContext);
+        authContext.AccessRevoked += (_, _) => UiDispatcher.BeginInvoke(ShowSignedOut);
+        ArgumentNullException.ThrowIfNull(languageStorage);
+        Settings.OnLanguageChanged += (_, language) =>
+        {
+            localizationManager.SetCulture(language.Code);
+            _ = languageStorage.SaveLanguageAsync(language.Code);
+        };
+
+        NavigateTo(Login);
     }
 
     public HomeViewModel Home { get; }
+
+    public LoginViewModel Login { get; }
+
+    public SettingsViewModel Settings { get; }
 
     /// <summary>The toasts MainWindow shows.</summary>
     public ObservableCollection<AppNotification> Notifications { get; }
@@ -57,30 +100,38 @@ public sealed class MainViewModel : ViewModelBase
         private set
         {
             if (Set(ref _currentView, value))
+            {
                 OnPropertyChanged(nameof(IsHomeActive));
+                OnPropertyChanged(nameof(IsSettingsActive));
+            }
         }
     }
 
     public bool IsHomeActive => ReferenceEquals(_currentView, Home);
 
+    public bool IsSettingsActive => ReferenceEquals(_currentView, Settings);
+
     public ICommand NavigateToHomeCommand { get; }
 
-    /// <summary>
-    /// Opens Settings from the tray and the sign-in prompts; null while no Settings screen is in
-    /// the build, which the callers allow for.
-    /// </summary>
+    /// <summary>Opens Settings from the sidebar, the tray and the sign-in prompts.</summary>
     public ICommand? NavigateToSettingsCommand { get; }
 
     /// <summary>
-    /// Reads the subscription once the window is up and opens or closes the gates it decides:
+    /// Restores the saved session once the window is up; its LoginSuccessful opens Home and the
+    /// gates, and without one the Login screen stays.
+    /// </summary>
+    public Task InitializeAsync() => Login.TryRestoreSessionAsync();
+
+    /// <summary>
+    /// Reads the subscription of the signed-in account and opens or closes the gates it decides:
     /// connecting needs an active plan, proxy mode and Game Boost need a plan that includes them.
     /// </summary>
-    public async Task InitializeAsync()
+    private async Task InitializeGatesAsync()
     {
         SubscriptionInfo? subscription = null;
         try
         {
-            subscription = await _subscriptionService.GetCurrentSubscriptionAsync().ConfigureAwait(true);
+            subscription = await _subscriptionService.RefreshCurrentSubscriptionAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {
@@ -95,6 +146,15 @@ public sealed class MainViewModel : ViewModelBase
         Home.Servers.SetRequiresAuthorization(subscription is null || !subscription.IsActive());
         Home.Servers.SetCanUseProxyMode(subscription?.HasProxyAccess() == true);
         Home.Servers.SetCanUseGameBoost(subscription?.HasGameBoostAccess() == true);
+        Settings.SetCanUseFamilySection(subscription?.HasFamilyPlusAccess() == true);
+        Settings.Account.ApplySubscriptionInfo(subscription, clearWhenMissing: true);
+    }
+
+    private void ShowSignedOut()
+    {
+        Settings.SetHasValidSession(false);
+        ApplySubscription(null);
+        NavigateTo(Login);
     }
 
     /// <summary>
