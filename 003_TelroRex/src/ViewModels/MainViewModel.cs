@@ -65,11 +65,20 @@ public sealed class MainViewModel : ViewModelBase
         {
             Settings.SetHasValidSession(true);
             NavigateTo(Home);
+            _ = Settings.LoadConnectionPrefsCommand.ExecuteAsync(null);
             await InitializeGatesAsync().ConfigureAwait(true);
         };
         Settings.Account.LogoutRequested += async (_, _) =>
         {
-            await _authenticateUseCase.LogoutAsync("logout.user").ConfigureAwait(true);
+            try
+            {
+                await _authenticateUseCase.LogoutAsync("logout.user").ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Logout failed");
+            }
+
             ShowSignedOut();
         };
         ArgumentNullException.ThrowIfNull(authContext);
