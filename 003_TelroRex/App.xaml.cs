@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Windows;
 using Microsoft.Extensions.Configuration;
@@ -14,10 +15,12 @@ using TelroRex.Core.Infrastructure.Settings;
 using TelroRex.Core.Infrastructure.Srsp;
 using TelroRex.Core.Infrastructure.Direct;
 using TelroRex.Core.Infrastructure.Windows;
+using TelroRex.Core.Domain.Entities;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
 using TelroRex.Services.Subscription;
 using TelroRex.ViewModels;
+using TelroRex.ViewModels.Settings;
 
 namespace TelroRex;
 
@@ -141,6 +144,8 @@ public partial class App : Application
         services.AddSingleton<ISubscriptionCacheStorage, SubscriptionCacheFileStorage>();
         services.AddSingleton<SystemTrayService>();
         services.AddSingleton<SupportReplyNotificationService>();
+        services.AddSingleton<ILanguagePreferenceStorage, LanguagePreferenceFileStorage>();
+        services.AddSingleton<IProxyStreamingReconnectService, ProxyStreamingReconnectService>();
 
         // Screens and the shell
         services.AddSingleton<ConnectionStatisticsViewModel>();
@@ -167,6 +172,20 @@ public partial class App : Application
         services.AddSingleton(sp => new DirectViewModel(sp.GetRequiredService<IDirectModeService>(),
             sp.GetRequiredService<IVpnConnectionManager>(), sp.GetRequiredService<ILocalizationManager>(),
             preferencesPath: null, sp.GetRequiredService<IDirectDiagnosticsService>()));
+
+        // Sign-in and Settings
+        services.AddSingleton<LoginViewModel>();
+        services.AddSingleton<ConnectionSettingsViewModel>();
+        services.AddSingleton<AccountSettingsViewModel>();
+        services.AddSingleton<DevicesViewModel>();
+        services.AddSingleton<FamilySettingsViewModel>();
+        services.AddSingleton<ParentalControlsViewModel>();
+        services.AddSingleton(sp =>
+        {
+            var languages = Language.GetAllLanguages();
+            var current = languages.FirstOrDefault(l => l.Code == CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) ?? languages[0];
+            return ActivatorUtilities.CreateInstance<SettingsViewModel>(sp, languages, current);
+        });
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<MainWindow>();
     }
