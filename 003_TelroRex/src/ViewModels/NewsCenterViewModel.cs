@@ -1,12 +1,9 @@
 using System.Collections.ObjectModel;
 using System.Net.Http;
 using CommunityToolkit.Mvvm.Input;
-using TelroRex.Resources;
-using TelroRex.Api.Clients;
 using Microsoft.Extensions.Logging;
 using TelroRex.Services;
 using TelroRex.Utilities;
-using TelroRex.Services.Outbound;
 
 namespace TelroRex.ViewModels;
 

@@ -13,8 +13,8 @@ public interface IUpdateDownloadService
     /// <param name="expectedSize">Expected file size in bytes</param>
     /// <param name="progress">Progress callback (bytesReceived, totalBytes)</param>
     /// <param name="cancellationToken">Cancellation token</param>
-    /// <returns>Path to downloaded file if successful, null if failed</returns>
-    Task<string?> DownloadUpdateAsync(
+    /// <returns>Path to the downloaded, verified file; a failed download or check throws</returns>
+    Task<string> DownloadUpdateAsync(
         string downloadUrl,
         string expectedChecksum,
         long expectedSize,
