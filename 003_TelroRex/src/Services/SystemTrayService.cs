@@ -134,12 +134,8 @@ namespace TelroRex.Services
         // ------------------------------------------------------------------
         private void CreateTrayMenu()
         {
-            // Pass tray actions as Actions — no WinForms↔WPF coupling.
-            _trayMenu = new TrayMenuWindow(
-                _connectionManager,
-                onOpen:     () => DoOpen(),
-                onSettings: () => DoOpenSettings(),
-                onQuit:     () => DoQuit());
+            // The menu's events are the one path for every row, so each action runs once.
+            _trayMenu = new TrayMenuWindow(_connectionManager);
 
             _trayMenu.OpenRequested        += (_, _) => DoOpen();
             _trayMenu.SettingsRequested    += (_, _) => DoOpenSettings();
@@ -309,14 +305,14 @@ namespace TelroRex.Services
 
                 var options = new ConnectionOptions
                 {
-                    ConnectionMode   = Core.Infrastructure.SingBox.ConnectionMode.SystemProxy,
+                    IsProxyMode      = true,
                     KillSwitchEnabled = _userSettings.KillSwitchEnabled,
                     ProxyModePolicy   = _userSettings.ProxyModePolicy,
                     ProxyDomains      = _userSettings.ProxyDomains,
                     ProxyYouTube      = _userSettings.ProxyYouTube,
                     ProxyTwitch       = _userSettings.ProxyTwitch,
                 };
-                var result = await _connectUseCase.ExecuteAsync(best.Id, options).ConfigureAwait(false);
+                var result = await _connectUseCase.ExecuteAsync(best, options).ConfigureAwait(false);
                 if (!result.IsSuccess) UI(ShowMainWindow);
             }
             catch (Exception ex)

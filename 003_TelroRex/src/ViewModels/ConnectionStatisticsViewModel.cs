@@ -2,10 +2,8 @@ using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Threading;
 using TelroRex.Core.Application.Ports;
-using TelroRex.Resources;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
-using TelroRex.Services.Security;
 using TelroRex.Utilities;
 using TelroRex.Utilities.Formatters;
 using Microsoft.Extensions.Logging;
@@ -206,6 +204,7 @@ public sealed class ConnectionStatisticsViewModel : ViewModelBase
 
                 UpdateServerDisplay();
                 CurrentPing = _connectionManager.CurrentServer?.PingMilliseconds;
+                _ = RefreshPingAsync();
                 // Fire-and-forget fetch so the speed and endpoint fill in immediately instead of
                 // waiting for the first 2s tick.
                 _ = UpdateStatisticsAsync();
