@@ -1,12 +1,15 @@
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using TelroRex.Core.Application.Ports;
 using TelroRex.Core.Application.UseCases;
+using TelroRex.Core.Infrastructure.Updates;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
+using TelroRex.Services.News;
 using TelroRex.ViewModels;
 
 namespace TelroRex;
@@ -92,6 +95,14 @@ public partial class App : Application
 
         // Core
         services.AddSingleton<GetAvailableServersUseCase>();
+        // Update check and download share the named client "UpdateDownload"; the website's
+        // address is a setting.
+        services.AddHttpClient("UpdateDownload");
+        services.AddSingleton<IWebsiteUpdateMetadataService>(sp => new WebsiteUpdateMetadataService(
+            sp.GetRequiredService<IHttpClientFactory>(),
+            sp.GetRequiredService<ILogger<WebsiteUpdateMetadataService>>(),
+            configuration["Updates:WebsiteBaseUrl"] ?? "https://vpn.example"));
+        services.AddSingleton<IUpdateDownloadService, UpdateDownloadService>();
 
         // App services
         services.AddSingleton<ILocalizationManager, LocalizationManager>();
@@ -101,12 +112,15 @@ public partial class App : Application
         services.AddSingleton<ISubscriptionCacheStorage, SubscriptionCacheFileStorage>();
         services.AddSingleton<SystemTrayService>();
         services.AddSingleton<SupportReplyNotificationService>();
+        services.AddNewsFeed(configuration);
 
         // Screens and the shell
         services.AddSingleton<ConnectionStatisticsViewModel>();
         services.AddSingleton<ConnectionViewModel>();
         services.AddSingleton<ServerListViewModel>();
         services.AddSingleton<HomeViewModel>();
+        services.AddSingleton<DiscoverViewModel>();
+        services.AddSingleton<AboutViewModel>();
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<MainWindow>();
     }

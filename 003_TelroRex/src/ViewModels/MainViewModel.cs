@@ -22,6 +22,8 @@ public sealed class MainViewModel : ViewModelBase
 
     public MainViewModel(
         HomeViewModel home,
+        DiscoverViewModel discover,
+        AboutViewModel about,
         NotificationService notificationService,
         ISubscriptionService subscriptionService,
         ILocalizationManager localizationManager,
@@ -29,6 +31,8 @@ public sealed class MainViewModel : ViewModelBase
         ILogger<MainViewModel> logger)
     {
         Home = home ?? throw new ArgumentNullException(nameof(home));
+        Discover = discover ?? throw new ArgumentNullException(nameof(discover));
+        About = about ?? throw new ArgumentNullException(nameof(about));
         ArgumentNullException.ThrowIfNull(notificationService);
         _subscriptionService = subscriptionService ?? throw new ArgumentNullException(nameof(subscriptionService));
         ArgumentNullException.ThrowIfNull(localizationManager);
@@ -37,6 +41,8 @@ public sealed class MainViewModel : ViewModelBase
 
         Notifications = notificationService.Notifications;
         NavigateToHomeCommand = new RelayCommand(() => NavigateTo(Home));
+        NavigateToDiscoverCommand = new RelayCommand(() => NavigateTo(Discover));
+        NavigateToAboutCommand = new RelayCommand(() => NavigateTo(About));
         Home.Servers.SetOpenUpgradeLinkCommand(new RelayCommand(() => ExternalUrlService.OpenManageSubscription(configuration)));
 
         // Texts built in code (the transport subtitle) follow a language switch.
@@ -46,6 +52,10 @@ public sealed class MainViewModel : ViewModelBase
     }
 
     public HomeViewModel Home { get; }
+
+    public DiscoverViewModel Discover { get; }
+
+    public AboutViewModel About { get; }
 
     /// <summary>The toasts MainWindow shows.</summary>
     public ObservableCollection<AppNotification> Notifications { get; }
@@ -64,6 +74,10 @@ public sealed class MainViewModel : ViewModelBase
     public bool IsHomeActive => ReferenceEquals(_currentView, Home);
 
     public ICommand NavigateToHomeCommand { get; }
+
+    public ICommand NavigateToDiscoverCommand { get; }
+
+    public ICommand NavigateToAboutCommand { get; }
 
     /// <summary>
     /// Opens Settings from the tray and the sign-in prompts; null while no Settings screen is in
