@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,6 +20,8 @@ using TelroRex.Core.Domain.Entities;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
 using TelroRex.Services.Subscription;
+using TelroRex.Core.Infrastructure.Updates;
+using TelroRex.Services.News;
 using TelroRex.ViewModels;
 using TelroRex.ViewModels.Settings;
 
@@ -125,6 +128,14 @@ public partial class App : Application
         services.AddSingleton<ISubscriptionGate>(sp => sp.GetRequiredService<SubscriptionService>());
         services.AddSingleton<AuthenticateUserUseCase>();
         services.AddSingleton<GetAvailableServersUseCase>();
+        // Update check and download share the named client "UpdateDownload"; the website's
+        // address is a setting.
+        services.AddHttpClient("UpdateDownload");
+        services.AddSingleton<IWebsiteUpdateMetadataService>(sp => new WebsiteUpdateMetadataService(
+            sp.GetRequiredService<IHttpClientFactory>(),
+            sp.GetRequiredService<ILogger<WebsiteUpdateMetadataService>>(),
+            configuration["Updates:WebsiteBaseUrl"] ?? "https://vpn.example"));
+        services.AddSingleton<IUpdateDownloadService, UpdateDownloadService>();
 
         // Core: the SRSP engine and connect
         services.Configure<SrspOptions>(configuration.GetSection("Srsp"));
@@ -146,6 +157,7 @@ public partial class App : Application
         services.AddSingleton<SupportReplyNotificationService>();
         services.AddSingleton<ILanguagePreferenceStorage, LanguagePreferenceFileStorage>();
         services.AddSingleton<IProxyStreamingReconnectService, ProxyStreamingReconnectService>();
+        services.AddNewsFeed(configuration);
 
         // Screens and the shell
         services.AddSingleton<ConnectionStatisticsViewModel>();
@@ -186,6 +198,8 @@ public partial class App : Application
             var current = languages.FirstOrDefault(l => l.Code == CultureInfo.CurrentUICulture.TwoLetterISOLanguageName) ?? languages[0];
             return ActivatorUtilities.CreateInstance<SettingsViewModel>(sp, languages, current);
         });
+        services.AddSingleton<DiscoverViewModel>();
+        services.AddSingleton<AboutViewModel>();
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<MainWindow>();
     }

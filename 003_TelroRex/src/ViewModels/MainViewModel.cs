@@ -32,6 +32,8 @@ public sealed class MainViewModel : ViewModelBase
         AuthenticateUserUseCase authenticateUseCase,
         IApiAuthContext authContext,
         ILanguagePreferenceStorage languageStorage,
+        DiscoverViewModel discover,
+        AboutViewModel about,
         NotificationService notificationService,
         ISubscriptionService subscriptionService,
         ILocalizationManager localizationManager,
@@ -42,6 +44,8 @@ public sealed class MainViewModel : ViewModelBase
         SplitTraffic = splitTraffic ?? throw new ArgumentNullException(nameof(splitTraffic));
         GameBoost = gameBoost ?? throw new ArgumentNullException(nameof(gameBoost));
         Direct = direct ?? throw new ArgumentNullException(nameof(direct));
+        Discover = discover ?? throw new ArgumentNullException(nameof(discover));
+        About = about ?? throw new ArgumentNullException(nameof(about));
         ArgumentNullException.ThrowIfNull(notificationService);
         _subscriptionService = subscriptionService ?? throw new ArgumentNullException(nameof(subscriptionService));
         ArgumentNullException.ThrowIfNull(localizationManager);
@@ -50,6 +54,8 @@ public sealed class MainViewModel : ViewModelBase
 
         Notifications = notificationService.Notifications;
         NavigateToHomeCommand = new RelayCommand(() => NavigateTo(Home));
+        NavigateToDiscoverCommand = new RelayCommand(() => NavigateTo(Discover));
+        NavigateToAboutCommand = new RelayCommand(() => NavigateTo(About));
         Home.Servers.SetOpenUpgradeLinkCommand(new RelayCommand(() => ExternalUrlService.OpenManageSubscription(configuration)));
 
         // Split traffic and Game Boost open from the server list and return there; Direct from the
@@ -124,6 +130,9 @@ public sealed class MainViewModel : ViewModelBase
     public LoginViewModel Login { get; }
 
     public SettingsViewModel Settings { get; }
+    public DiscoverViewModel Discover { get; }
+
+    public AboutViewModel About { get; }
 
     /// <summary>The toasts MainWindow shows.</summary>
     public ObservableCollection<AppNotification> Notifications { get; }
@@ -140,6 +149,8 @@ public sealed class MainViewModel : ViewModelBase
                 OnPropertyChanged(nameof(IsSettingsActive));
                 OnPropertyChanged(nameof(IsGameBoostActive));
                 OnPropertyChanged(nameof(IsDirectActive));
+                OnPropertyChanged(nameof(IsDiscoverActive));
+                OnPropertyChanged(nameof(IsAboutActive));
             }
         }
     }
@@ -152,11 +163,19 @@ public sealed class MainViewModel : ViewModelBase
 
     public bool IsSettingsActive => ReferenceEquals(_currentView, Settings);
 
+    public bool IsDiscoverActive => ReferenceEquals(_currentView, Discover);
+
+    public bool IsAboutActive => ReferenceEquals(_currentView, About);
+
     public ICommand NavigateToHomeCommand { get; }
 
     public ICommand NavigateToGameBoostCommand { get; }
 
     public ICommand NavigateToDirectCommand { get; }
+
+    public ICommand NavigateToDiscoverCommand { get; }
+
+    public ICommand NavigateToAboutCommand { get; }
 
     /// <summary>Opens Settings from the sidebar, the tray and the sign-in prompts.</summary>
     public ICommand? NavigateToSettingsCommand { get; }
