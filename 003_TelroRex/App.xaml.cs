@@ -1,26 +1,16 @@
 using System.Globalization;
 using System.IO;
-using System.Net.Http;
 using System.Windows;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using TelroRex.Core;
 using TelroRex.Core.Application.Ports;
-using TelroRex.Core.Application.Services;
-using TelroRex.Core.Application.UseCases;
-using TelroRex.Core.Domain.Repositories;
-using TelroRex.Core.Infrastructure.Api;
-using TelroRex.Core.Infrastructure.Boost;
-using TelroRex.Core.Infrastructure.Security;
-using TelroRex.Core.Infrastructure.Settings;
-using TelroRex.Core.Infrastructure.Srsp;
 using TelroRex.Core.Infrastructure.Direct;
-using TelroRex.Core.Infrastructure.Windows;
 using TelroRex.Core.Domain.Entities;
 using TelroRex.Services;
 using TelroRex.Services.Networking;
 using TelroRex.Services.Subscription;
-using TelroRex.Core.Infrastructure.Updates;
 using TelroRex.Services.News;
 using TelroRex.ViewModels;
 using TelroRex.ViewModels.Settings;
@@ -106,46 +96,7 @@ public partial class App : Application
             .SetMinimumLevel(LogLevel.Information)
             .AddFile(Path.Combine(logDirectory, "telrorex-{Date}.log")));
 
-        // Core: the backend client
-        services.Configure<VpnApiOptions>(configuration.GetSection("VpnApi"));
-        services.AddSingleton<ISecureTokenStorage>(_ => new SecureTokenStorage());
-        services.AddSingleton<IAuthRefreshCoordinator, AuthRefreshCoordinator>();
-        services.AddSingleton<ApiHttpClient>();
-        services.AddSingleton<IApiAuthContext>(sp => sp.GetRequiredService<ApiHttpClient>());
-        services.AddSingleton<IServerTimeProvider>(sp => sp.GetRequiredService<ApiHttpClient>());
-        services.AddSingleton<VpnApiService>();
-        foreach (var port in new[]
-                 {
-                     typeof(IVpnServerRepository), typeof(IConnectionRepository), typeof(IAccountRepository),
-                     typeof(IDeviceManagementRepository), typeof(IFamilyRepository), typeof(IParentalControlsRepository),
-                     typeof(IUserPreferencesRepository), typeof(ISplitTrafficRepository), typeof(IGameBoostRepository),
-                     typeof(ITrafficTelemetryReporter),
-                 })
-            services.AddSingleton(port, sp => sp.GetRequiredService<VpnApiService>());
-        services.AddSingleton<ISubscriptionApiRepository, SubscriptionApiRepository>();
-        services.AddSingleton<SubscriptionService>();
-        services.AddSingleton<ISubscriptionService>(sp => sp.GetRequiredService<SubscriptionService>());
-        services.AddSingleton<ISubscriptionGate>(sp => sp.GetRequiredService<SubscriptionService>());
-        services.AddSingleton<AuthenticateUserUseCase>();
-        services.AddSingleton<GetAvailableServersUseCase>();
-        // Update check and download share the named client "UpdateDownload"; the website's
-        // address is a setting.
-        services.AddHttpClient("UpdateDownload");
-        services.AddSingleton<IWebsiteUpdateMetadataService>(sp => new WebsiteUpdateMetadataService(
-            sp.GetRequiredService<IHttpClientFactory>(),
-            sp.GetRequiredService<ILogger<WebsiteUpdateMetadataService>>(),
-            configuration["Updates:WebsiteBaseUrl"] ?? "https://vpn.example"));
-        services.AddSingleton<IUpdateDownloadService, UpdateDownloadService>();
-
-        // Core: the SRSP engine and connect
-        services.Configure<SrspOptions>(configuration.GetSection("Srsp"));
-        services.AddSingleton<IUserSettingsProvider>(_ => UserSettingsProvider.Load());
-        services.AddSingleton<ISrspDaemonProcess, SrspDaemonProcess>();
-        services.AddSingleton<ISrspControlPipeClient, SrspControlPipeClient>();
-        services.AddSingleton<ISrspStartupProbe, SrspStartupProbe>();
-        services.AddSingleton<ISrspTunReadinessProbe, SrspTunReadinessProbe>();
-        services.AddSingleton<IVpnConnectionManager, SrspSessionManager>();
-        services.AddSingleton<ConnectToServerUseCase>();
+        services.AddTelroRexCore(configuration);
 
         // App services
         services.AddSingleton<ILocalizationManager, LocalizationManager>();
@@ -165,20 +116,10 @@ public partial class App : Application
         services.AddSingleton<ServerListViewModel>();
         services.AddSingleton<HomeViewModel>();
 
-        // Split traffic, Game Boost and Direct: their use cases, games, relay choice and the Direct
-        // helper (Direct:RuntimeDirectory, beside the app by default)
+        // Split traffic, Game Boost and Direct: the plan-denial detector, the relay choice Game
+        // Boost's routing asks and the screens (Direct's helper folder is Direct:RuntimeDirectory)
         services.AddSingleton<ISubscriptionErrorDetector, SubscriptionErrorDetector>();
-        services.AddSingleton<IGameDiscoveryService, GameDiscoveryService>();
         services.AddSingleton<IGameServerSelector, GameServerSelector>();
-        services.AddSingleton<IGameBoostConfigBuilder, GameBoostConfigBuilder>();
-        services.AddSingleton<GetSplitTrafficConfigUseCase>();
-        services.AddSingleton<SaveSplitTrafficConfigUseCase>();
-        services.AddSingleton<ILocalProbeEngine, TcpLocalProbeEngine>();
-        services.AddSingleton<MeasureBoostUseCase>();
-        services.AddSingleton<GetBoostAiRouteUseCase>();
-        services.AddSingleton<IDirectRuntime>(_ => new DirectRuntime(configuration["Direct:RuntimeDirectory"] ?? "direct"));
-        services.AddSingleton<IDirectModeService>(sp => new DirectModeService(sp.GetRequiredService<IDirectRuntime>(), new WindowsDirectBackend()));
-        services.AddSingleton<IDirectDiagnosticsService>(sp => new DirectDiagnosticsService(sp.GetRequiredService<IDirectRuntime>(), new WindowsDirectDiagnosticBackend()));
         services.AddSingleton<SplitTrafficViewModel>();
         services.AddSingleton<GameBoostViewModel>();
         services.AddSingleton(sp => new DirectViewModel(sp.GetRequiredService<IDirectModeService>(),
