@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using TelroRex.Core.Application.UseCases;
 using TelroRex.Core.Infrastructure.Api;
+using TelroRex.Core.Infrastructure.Boost;
 using TelroRex.Services;
 
 namespace TelroRex.Tests.Backend;
@@ -94,9 +95,13 @@ public sealed class AccountTests(BackendFixture fixture) : IClassFixture<Backend
         using var client = await fixture.SignInAsync();
         fixture.Backend.SetPlan(client.Email, "premium");
 
-        var measured = await client.Service.MeasureBoostAsync(null);
+        var boost = new MeasureBoostUseCase(client.Service, client.Service, new TcpLocalProbeEngine(), client.Subscription,
+            NullLogger<MeasureBoostUseCase>.Instance);
 
-        Assert.Equal((await client.Service.GetAllServersAsync()).Select(s => s.Id).Order(), measured.Results.Select(r => r.ServerId).Order());
+        var measured = await boost.ExecuteAsync();
+
+        Assert.True(measured.IsSuccess, measured.ErrorMessage);
+        Assert.Equal((await client.Service.GetAllServersAsync()).Select(s => s.Id).Order(), measured.Response!.Results.Select(r => r.ServerId).Order());
     }
 
     [Fact]
