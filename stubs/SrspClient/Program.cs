@@ -159,8 +159,10 @@ public static class Program
         while (true)
         {
             await pipe.WaitForConnectionAsync();
+            // The next instance first: on Linux the listening socket closes with the last instance.
+            var next = NewPipe(name);
             _ = ServePipeClientAsync(pipe, config);
-            pipe = NewPipe(name);
+            pipe = next;
         }
     }
 
