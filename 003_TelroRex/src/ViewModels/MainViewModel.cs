@@ -116,7 +116,8 @@ public sealed class MainViewModel : ViewModelBase
             _ = languageStorage.SaveLanguageAsync(language.Code);
         };
 
-        NavigateTo(Login);
+        // Signed out until the saved session is restored: the sign-in gates are closed from the start.
+        ShowSignedOut();
     }
 
     public HomeViewModel Home { get; }

@@ -321,7 +321,7 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
             // When the folder holds no .log files, a localized message is shown instead of log
             // text.
             LogContent = latestLog.Any()
-                ? File.ReadAllText(latestLog.First())
+                ? ReadSharedText(latestLog.First())
                 : GetString("Settings.NoLogFiles");
         }
         catch (Exception ex)
@@ -329,5 +329,16 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
             _logger.LogError(ex, "Failed to view logs");
             LogContent = string.Format(GetString("Settings.ErrorLoadingLogs")!, ex.Message);
         }
+    }
+
+    /// <summary>
+    /// Reads a log file that the logger still holds open for writing (File.ReadAllText would be
+    /// refused with a sharing violation).
+    /// </summary>
+    private static string ReadSharedText(string path)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var reader = new StreamReader(stream);
+        return reader.ReadToEnd();
     }
 }
