@@ -166,6 +166,10 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
         get => _isAdblockEnabled;
         set
         {
+            // The engine reads the same switch from the user settings, so it is stored there
+            // first, also when the loaded value matches the current one.
+            _userSettings.AdblockEnabled = value;
+            _userSettings.Save();
             if (_isAdblockEnabled == value)
             {
                 return;
@@ -185,6 +189,10 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
         get => _isDnsShieldEnabled;
         set
         {
+            // The engine reads the same switch from the user settings, so it is stored there
+            // first, also when the loaded value matches the current one.
+            _userSettings.DnsShieldEnabled = value;
+            _userSettings.Save();
             if (_isDnsShieldEnabled == value)
             {
                 return;
@@ -259,7 +267,8 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
             ConnectionPrefsError = "Failed to save Adblock: " + ex.Message;
             // The rollback writes the field directly instead of going through the setter, so it
             // does not start another save.
-            _isAdblockEnabled = previous;
+            _isAdblockEnabled = _userSettings.AdblockEnabled = previous;
+            _userSettings.Save();
             OnPropertyChanged(nameof(IsAdblockEnabled));
         }
     }
@@ -275,7 +284,8 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
         {
             _logger.LogError(ex, "Failed to set DNS Shield preference");
             ConnectionPrefsError = "Failed to save DNS Shield: " + ex.Message;
-            _isDnsShieldEnabled = previous;
+            _isDnsShieldEnabled = _userSettings.DnsShieldEnabled = previous;
+            _userSettings.Save();
             OnPropertyChanged(nameof(IsDnsShieldEnabled));
         }
     }
