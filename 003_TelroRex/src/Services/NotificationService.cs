@@ -9,9 +9,10 @@ public sealed record AppNotification(string Title, string Message);
 
 /// <summary>
 /// Toasts for MainWindow. Callers may be on any thread: the collection is only changed on the UI
-/// thread, and each toast is taken away again after <see cref="DisplayTime"/>.
+/// thread, and each toast is taken away again after <see cref="DisplayTime"/>. While the window is
+/// hidden (in the tray) the notification is also shown as a tray balloon.
 /// </summary>
-public sealed class NotificationService : INotificationService
+public sealed class NotificationService(SystemTrayService tray) : INotificationService
 {
     private static readonly TimeSpan DisplayTime = TimeSpan.FromSeconds(5);
     private const int MaxVisible = 3;
@@ -23,6 +24,9 @@ public sealed class NotificationService : INotificationService
         var notification = new AppNotification(title, message);
         UiDispatcher.BeginInvoke(() =>
         {
+            if (System.Windows.Application.Current?.MainWindow is not { IsVisible: true })
+                tray.ShowBalloon(title, message);
+
             Notifications.Add(notification);
             // The oldest toast goes first when too many are showing at once.
             while (Notifications.Count > MaxVisible)

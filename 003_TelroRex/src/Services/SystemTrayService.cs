@@ -385,6 +385,18 @@ namespace TelroRex.Services
         }
 
         /// <summary>
+        /// Shows a notification as a balloon tip (used while the main window is hidden).
+        /// </summary>
+        public void ShowBalloon(string title, string text)
+        {
+            try
+            {
+                _notifyIcon?.ShowBalloonTip(5000, title, text, ToolTipIcon.Info);
+            }
+            catch { /* Ignore tray notification issues */ }
+        }
+
+        /// <summary>
         /// Показывает уведомление о сворачивании в трей
         /// </summary>
         public void NotifyMinimizedToTray()
