@@ -1,5 +1,5 @@
-// Stand-in for the product's backend API: minimal API on 127.0.0.1, state in memory, servers from
-// servers.json beside it. A billing stand-in: every account answers unpaid (402) unless a test's own
+// Stand-in for the product's backend API: minimal API on 127.0.0.1, state in memory, servers and
+// upcoming game releases from servers.json and releases.json beside it. A billing stand-in: every account answers unpaid (402) unless a test's own
 // in-process SetPlan call sets a plan; no route or setting sets one. Codes are printed on the console.
 // Contract (route table with bodies: README.md, "Stand-ins"): snake_case JSON (camelCase for
 // /api/download and /support/notifications); errors {"code","message"}; signed-in routes take a
@@ -35,6 +35,7 @@ public sealed class BackendStub : IAsyncDisposable
     private readonly WebApplication _app;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly IReadOnlyList<ServerRow> _servers;
+    private readonly IReadOnlyList<ReleaseRow> _releases;
     private readonly Dictionary<string, Account> _accounts = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Session> _sessions = new();
     private readonly Dictionary<string, Session> _refresh = new();
@@ -44,10 +45,11 @@ public sealed class BackendStub : IAsyncDisposable
     private readonly Dictionary<Guid, Family> _families = new();
     private (string Path, string Version, string Notes)? _installer;
 
-    private BackendStub(WebApplication app, IReadOnlyList<ServerRow> servers)
+    private BackendStub(WebApplication app, IReadOnlyList<ServerRow> servers, IReadOnlyList<ReleaseRow> releases)
     {
         _app = app;
         _servers = servers;
+        _releases = releases;
     }
 
     /// <summary>The base address it listens on, e.g. http://127.0.0.1:5080 (no trailing slash).</summary>
@@ -56,7 +58,7 @@ public sealed class BackendStub : IAsyncDisposable
     /// <summary>Starts on the given URL; port 0 picks a free port (see BaseUrl).</summary>
     public static Task<BackendStub> StartAsync(string url, params string[] args) => StartAsync(["--urls", url, .. args]);
 
-    /// <summary>Starts with command-line arguments (--urls, --Servers:File, --Installer:Path, --Installer:Version).</summary>
+    /// <summary>Starts with command-line arguments (--urls, --Servers:File, --Releases:File, --Installer:Path, --Installer:Version).</summary>
     public static async Task<BackendStub> StartAsync(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -72,7 +74,9 @@ public sealed class BackendStub : IAsyncDisposable
         var app = builder.Build();
         var serversFile = app.Configuration["Servers:File"] ?? Path.Combine(AppContext.BaseDirectory, "servers.json");
         var servers = JsonSerializer.Deserialize<List<ServerRow>>(File.ReadAllText(serversFile), Snake) ?? [];
-        var stub = new BackendStub(app, servers);
+        var releasesFile = app.Configuration["Releases:File"] ?? Path.Combine(AppContext.BaseDirectory, "releases.json");
+        var releases = JsonSerializer.Deserialize<List<ReleaseRow>>(File.ReadAllText(releasesFile), Snake) ?? [];
+        var stub = new BackendStub(app, servers, releases);
         stub.Map();
         if (app.Configuration["Installer:Path"] is { } installer)
             stub.SetInstaller(installer, app.Configuration["Installer:Version"] ?? "1.0.0");
@@ -431,6 +435,12 @@ public sealed class BackendStub : IAsyncDisposable
         open.MapGet("/download/{name}", (string name) => _installer is { } i && name == Path.GetFileName(i.Path)
             ? Results.File(i.Path, "application/octet-stream", enableRangeProcessing: true)
             : Results.NotFound());
+
+        // Upcoming game releases for the news feed: from/to inclusive, in date order, cut to limit
+        open.MapGet("/api/game-releases/upcoming", (DateOnly? from, DateOnly? to, int? limit) => Results.Ok(_releases
+            .Where(r => (from is null || r.ReleasedOn >= from) && (to is null || r.ReleasedOn <= to))
+            .OrderBy(r => r.ReleasedOn)
+            .Take(limit ?? int.MaxValue)));
     }
 
     private IResult SendCode(string? address, bool telegram)

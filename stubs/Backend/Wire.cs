@@ -10,6 +10,8 @@ public sealed record ServerRow(
     string Id, string Name, string Location, string CountryCode, string Endpoint, int Port, int Priority,
     string Status, int? LoadPercentage, int? ActiveUsers, string[] Protocols, string? EgressCountryCode);
 
+public sealed record ReleaseRow(string Name, string Slug, DateOnly ReleasedOn, string? BackgroundImage);
+
 public sealed record ServersReply(IReadOnlyList<ServerRow> Servers);
 
 public sealed record ErrorReply(string Code, string Message);
