@@ -1,6 +1,7 @@
 // Stand-in for the product's backend API: minimal API on 127.0.0.1, state in memory, servers and
-// upcoming game releases from servers.json and releases.json beside it. A billing stand-in: every account answers unpaid (402) unless a test's own
-// in-process SetPlan call sets a plan; no route or setting sets one. Codes are printed on the console.
+// upcoming game releases from servers.json and releases.json beside it. A billing stand-in: every
+// account answers unpaid (402) unless a test's own in-process SetPlan call sets a plan; no route or
+// setting sets one. Codes are printed on the console.
 // Contract (route table with bodies: README.md, "Stand-ins"): snake_case JSON (camelCase for
 // /api/download and /support/notifications); errors {"code","message"}; signed-in routes take a
 // Bearer access token; a revoked session answers 401 {"code":"SESSION_REVOKED"} (403 when its device
@@ -72,11 +73,10 @@ public sealed class BackendStub : IAsyncDisposable
             o.SerializerOptions.DefaultIgnoreCondition = Snake.DefaultIgnoreCondition;
         });
         var app = builder.Build();
-        var serversFile = app.Configuration["Servers:File"] ?? Path.Combine(AppContext.BaseDirectory, "servers.json");
-        var servers = JsonSerializer.Deserialize<List<ServerRow>>(File.ReadAllText(serversFile), Snake) ?? [];
-        var releasesFile = app.Configuration["Releases:File"] ?? Path.Combine(AppContext.BaseDirectory, "releases.json");
-        var releases = JsonSerializer.Deserialize<List<ReleaseRow>>(File.ReadAllText(releasesFile), Snake) ?? [];
-        var stub = new BackendStub(app, servers, releases);
+        // A data file named by its setting, else the one beside the stand-in.
+        List<T> Rows<T>(string setting, string file) => JsonSerializer.Deserialize<List<T>>(
+            File.ReadAllText(app.Configuration[setting] ?? Path.Combine(AppContext.BaseDirectory, file)), Snake) ?? [];
+        var stub = new BackendStub(app, Rows<ServerRow>("Servers:File", "servers.json"), Rows<ReleaseRow>("Releases:File", "releases.json"));
         stub.Map();
         if (app.Configuration["Installer:Path"] is { } installer)
             stub.SetInstaller(installer, app.Configuration["Installer:Version"] ?? "1.0.0");

@@ -265,8 +265,8 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
         {
             _logger.LogError(ex, "Failed to set adblock preference");
             ConnectionPrefsError = "Failed to save Adblock: " + ex.Message;
-            // The rollback writes the field directly instead of going through the setter, so it
-            // does not start another save.
+            // The rollback writes the field (and the stored switch) directly instead of going
+            // through the setter, so it does not start another backend save.
             _isAdblockEnabled = _userSettings.AdblockEnabled = previous;
             _userSettings.Save();
             OnPropertyChanged(nameof(IsAdblockEnabled));
