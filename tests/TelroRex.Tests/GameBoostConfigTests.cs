@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using TelroRex.Core.Application.Services;
@@ -25,10 +27,10 @@ public sealed class GameBoostConfigTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private GameBoostConfigBuilder Builder()
+    private GameBoostConfigBuilder Builder(string baseUrl = "http://127.0.0.1:9")
     {
-        // The API client points at a closed port: these paths must not reach the backend.
-        var api = new VpnApiService(new ApiHttpClient(Options.Create(new VpnApiOptions { BaseUrl = "http://127.0.0.1:9" }),
+        // By default the API client points at a closed port: these paths must not reach the backend.
+        var api = new VpnApiService(new ApiHttpClient(Options.Create(new VpnApiOptions { BaseUrl = baseUrl }),
             new SecureTokenStorage(_dir), new AuthRefreshCoordinator(), NullLogger<ApiHttpClient>.Instance), NullLogger<VpnApiService>.Instance);
         return new GameBoostConfigBuilder(_settings, api, api,
             new GameServerSelector(new TcpPingService(), NullLogger<GameServerSelector>.Instance),
@@ -42,14 +44,33 @@ public sealed class GameBoostConfigTests : IDisposable
         return new GameProfile { DisplayName = exe, PrimaryExePath = path, IsEnabled = enabled };
     }
 
-    [Fact]
-    public async Task Off_with_no_enabled_game_gives_no_config()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Off_gives_no_config_whether_or_not_a_game_is_enabled(bool gameEnabled)
     {
-        _settings.GameBoost = new GameBoostSettings { Enabled = false, ConfiguredGames = [Game("game.exe", false)] };
+        _settings.GameBoost = new GameBoostSettings { Enabled = false, ConfiguredGames = [Game("game.exe", gameEnabled)] };
 
         var result = await Builder().BuildAsync(_main, new ConnectionCredentials { ExpiresAt = DateTime.UtcNow.AddHours(1) });
 
         Assert.Null(result.Config);
+    }
+
+    [Fact]
+    public async Task Cancelling_while_the_relays_are_fetched_for_automatic_selection_cancels_the_build()
+    {
+        // A listener that never answers keeps the server list request open until the caller cancels.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        _settings.GameBoost = new GameBoostSettings
+        {
+            Enabled = true, ServerSelectionMode = GameBoostServerSelectionMode.Auto, ConfiguredGames = [Game("cs2.exe", true)],
+        };
+        using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            Builder($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}").BuildAsync(
+                _main, new ConnectionCredentials { ExpiresAt = DateTime.UtcNow.AddHours(1) }, cancellationToken: cts.Token));
     }
 
     [Fact]

@@ -12,6 +12,7 @@ public class PhoneCountriesTests
         Assert.Equal("UA", parsed.Country.IsoCode);
         Assert.Equal("441234567", parsed.NationalDigits);
         Assert.Equal("+380441234567", PhoneCountries.ComposeFullNumber(parsed.Country, parsed.NationalDigits));
+        Assert.Equal("EE", PhoneCountries.ParseInput("+372 5123 4567", PhoneCountries.ByIso("US")!).Country.IsoCode);
     }
 
     [Fact]

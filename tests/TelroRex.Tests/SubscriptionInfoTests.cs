@@ -1,4 +1,8 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using TelroRex.Core.Domain.Entities;
+using TelroRex.Core.Infrastructure.Api;
+using TelroRex.Core.Infrastructure.Security;
 
 namespace TelroRex.Tests;
 
@@ -29,5 +33,18 @@ public class SubscriptionInfoTests
         Assert.False(expired.HasVpnAccess(Now));
         Assert.False(expired.HasProxyAccess(Now));
         Assert.Equal(0, expired.GetRemainingDays(Now));
+    }
+
+    [Fact]
+    public async Task A_subscription_check_the_caller_cancels_is_cancelled_not_transient()
+    {
+        // The stored session is never written: the folder is not created.
+        var api = new ApiHttpClient(Options.Create(new VpnApiOptions { BaseUrl = "http://127.0.0.1:9" }),
+            new SecureTokenStorage(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))), new AuthRefreshCoordinator(),
+            NullLogger<ApiHttpClient>.Instance);
+        api.SetAuthToken("token");
+        var repository = new SubscriptionApiRepository(api, api, NullLogger<SubscriptionApiRepository>.Instance);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => repository.GetSubscriptionDetailsAsync(new CancellationToken(true)));
     }
 }

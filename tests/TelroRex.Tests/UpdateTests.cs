@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using TelroRex.Core.Infrastructure.Updates;
@@ -79,6 +81,26 @@ public sealed class UpdateTests : IAsyncLifetime
     {
         Assert.False((await _metadata.CheckForUpdateAsync("2.1.0")).HasUpdate);
         Assert.False((await _metadata.CheckForUpdateAsync("3.0.0")).HasUpdate);
+    }
+
+    [Fact]
+    public async Task A_site_that_does_not_answer_within_the_timeout_gives_no_update()
+    {
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        var metadata = new WebsiteUpdateMetadataService(http, NullLogger<WebsiteUpdateMetadataService>.Instance,
+            $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+
+        Assert.False((await metadata.CheckForUpdateAsync("1.0.0")).HasUpdate);
+    }
+
+    [Fact]
+    public void A_relative_download_link_resolves_under_the_sites_path()
+    {
+        var metadata = WebsiteUpdateMetadataParser.Parse("""{"version":"2.1.0","downloadUrl":"download/Setup.exe"}""", "https://site.test/app");
+
+        Assert.Equal("https://site.test/app/download/Setup.exe", metadata?.DownloadUrl);
     }
 
     private sealed class Progress(Action<(long, long)> report) : IProgress<(long bytesReceived, long totalBytes)>

@@ -9,17 +9,18 @@ public static class WinsockIoctlCodes
     /// </summary>
     private const int IOC_INOUT = unchecked((int)0xC0000000);
     private const int IOC_WS2 = 0x08000000;
+    private const int IOC_VENDOR = 0x18000000;
 
     /// <summary>
-    /// The records query and set share function number 12 and differ only in their direction bits.
-    /// The context query uses 16.
+    /// The platform's vendor codes, each with only the IOC_IN direction bit: records query 220,
+    /// records set 222, context query 221.
     /// </summary>
     public static readonly int SIO_QUERY_WFP_CONNECTION_REDIRECT_RECORDS =
-        IOC_INOUT | IOC_WS2 | 12;
+        IOC_IN | IOC_VENDOR | 220;
 
     public static readonly int SIO_SET_WFP_CONNECTION_REDIRECT_RECORDS =
-        IOC_IN | IOC_WS2 | 12;
+        IOC_IN | IOC_VENDOR | 222;
 
     public static readonly int SIO_QUERY_WFP_CONNECTION_REDIRECT_CONTEXT =
-        IOC_INOUT | IOC_WS2 | 16;
+        IOC_IN | IOC_VENDOR | 221;
 }

@@ -63,7 +63,8 @@ public sealed class SupportReplyNotificationService : IDisposable
     {
         _timer?.Dispose();
         _timer = null;
-        _seen.Clear();
+        // A timer-driven poll may be adding to the set on another thread.
+        lock (_seen) _seen.Clear();
     }
 
     public async Task PollOnceAsync(CancellationToken cancellationToken = default)
@@ -86,7 +87,10 @@ public sealed class SupportReplyNotificationService : IDisposable
             {
                 // Add returns false for an id already seen, so duplicates within or across polls
                 // are skipped before notifying.
-                if (!_seen.Add(item.Id)) continue;
+                lock (_seen)
+                {
+                    if (!_seen.Add(item.Id)) continue;
+                }
                 _notificationService.AddNotification(item.Title, item.Body);
                 // Runs after the notification is shown. A failed mark is only logged, and the id
                 // stays in _seen so it is not shown again this session.

@@ -9,7 +9,7 @@ namespace TelroRex.Services;
 /// the supported-language list to pick a default UI language.
 ///
 /// Resolution rules:
-///   1) Exact match (e.g. zh-CN ↔ zh-CN, zh-TW ↔ zh-TW)         → return its short code
+///   1) Exact match (e.g. zh-CN ↔ zh-CN, zh-TW ↔ zh-TW)         → return that code
 ///   2) Two-letter base match    (e.g. fr-CA → fr, de-AT → de)  → return the base code
 ///   3) Parent of the UI culture (e.g. es-MX → es, pt-BR → pt)  → return the base code
 ///   4) Otherwise fall back to   "en"
@@ -60,12 +60,11 @@ public static class SystemLanguageResolver
 
     private static string? NormalizeToSupported(CultureInfo culture)
     {
-        // Full tag match (zh-CN, zh-TW). Returns the short code.
+        // Full tag match (zh-CN, zh-TW). Returns the supported code itself, so zh-CN and zh-TW
+        // stay apart.
         if (SupportedCodes.Contains(culture.Name))
         {
-            // A full tag like zh-CN returns only "zh". For example, zh-CN and zh-TW both give
-            // "zh".
-            return culture.Name.Split('-')[0];
+            return culture.Name;
         }
         // Base code match (e.g. fr-CA -> fr, de-AT -> de)
         var two = culture.TwoLetterISOLanguageName;

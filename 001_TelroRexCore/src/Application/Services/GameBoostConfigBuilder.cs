@@ -43,9 +43,9 @@ public sealed class GameBoostConfigBuilder : IGameBoostConfigBuilder
         ArgumentNullException.ThrowIfNull(mainCredentials);
 
         var settings = _userSettingsProvider.GameBoost;
-        // Returns an empty result only when the feature is off and no game is enabled; an enabled
-        // game alone still gets processed.
-        if (!settings.Enabled && !settings.HasEnabledGames)
+        // Returns an empty result when the feature is off or no game is enabled; games enabled in
+        // the list are not routed while the feature is off.
+        if (!settings.Enabled || !settings.HasEnabledGames)
             return new GameBoostBuildResult(null, null, 0);
 
         var warnings = new List<string>();
@@ -269,7 +269,7 @@ public sealed class GameBoostConfigBuilder : IGameBoostConfigBuilder
             {
                 warnings.Add("Game Boost relay lookup timed out; the current relay is used.");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogWarning(
                     ex,
@@ -320,7 +320,7 @@ public sealed class GameBoostConfigBuilder : IGameBoostConfigBuilder
         {
             warnings.Add("Automatic Game Boost relay selection exceeded 1.5 seconds; the current relay is used.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Automatic Game Boost relay selection failed");
             warnings.Add("Automatic Game Boost relay selection failed; the current relay is used.");
@@ -358,7 +358,7 @@ public sealed class GameBoostConfigBuilder : IGameBoostConfigBuilder
         {
             warnings.Add("Dedicated Game Boost credentials exceeded 3 seconds; the current relay is used.");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(
                 ex,

@@ -46,7 +46,7 @@ public sealed class AddOrUpdateGameBoostProfileUseCase
             var result = await _repo.AddOrUpdateProfileAsync(profile, cancellationToken).ConfigureAwait(false);
             return GameBoostRoutingResults.Success(result);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not (SessionRevokedException or OperationCanceledException))
         {
             // The profile itself is not logged; only the exception is recorded.
             _logger.LogError(ex, "Failed to add/update GameBoost profile");

@@ -40,7 +40,7 @@ public sealed class GetGameBoostStatusUseCase
             var status = await _repo.GetStatusAsync(cancellationToken).ConfigureAwait(false);
             return GameBoostRoutingResults.Success(status);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not (SessionRevokedException or OperationCanceledException))
         {
             // This is logged at error level and returned as a failure result with the exception
             // message appended.

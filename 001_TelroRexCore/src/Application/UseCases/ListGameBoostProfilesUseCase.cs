@@ -42,10 +42,10 @@ public sealed class ListGameBoostProfilesUseCase
             // success.
             return GameBoostRoutingResults.Success(profiles);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not (SessionRevokedException or OperationCanceledException))
         {
-            // Every exception is caught here, cancellation included, so callers see a failure
-            // result rather than an OperationCanceledException.
+            // Every other exception becomes a failure result; a revoked session and cancellation
+            // pass through to the caller.
             _logger.LogError(ex, "Failed to list GameBoost profiles");
             return GameBoostRoutingResults.Failure<IReadOnlyList<GameBoostProfileDto>>(
                 "Failed to list profiles: " + ex.Message);

@@ -39,9 +39,9 @@ public sealed class RemoveGameBoostProfileUseCase
             await _repo.RemoveProfileAsync(profileId, cancellationToken).ConfigureAwait(false);
             return GameBoostRoutingResult.Success();
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not (SessionRevokedException or OperationCanceledException))
         {
-            // Cancellation is caught here as well and is reported as a removal failure.
+            // A revoked session and cancellation pass through to the caller.
             _logger.LogError(ex, "Failed to remove GameBoost profile");
             return GameBoostRoutingResult.Failure("Failed to remove profile: " + ex.Message);
         }

@@ -44,7 +44,7 @@ public sealed class SetGameBoostProfileEnabledUseCase
 
             return GameBoostRoutingResults.Success(result);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not (SessionRevokedException or OperationCanceledException))
         {
             // The enabled flag is logged as a structured property; the profile id is not included.
             _logger.LogError(ex, "Failed to set GameBoost profile enabled={Enabled}", enabled);

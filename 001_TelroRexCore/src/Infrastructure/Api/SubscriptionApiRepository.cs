@@ -105,7 +105,7 @@ public sealed class SubscriptionApiRepository : ISubscriptionApiRepository
         {
             throw;
         }
-        catch (TaskCanceledException ex)
+        catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
         {
             throw new SubscriptionTransientException("Subscription request timed out", ex);
         }

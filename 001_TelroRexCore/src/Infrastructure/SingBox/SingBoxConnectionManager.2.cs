@@ -16,7 +16,7 @@ namespace TelroRex.Core.Infrastructure.SingBox
     {
         /// <summary>
         /// Returns total bytes from the core's /traffic endpoint, or null when no control port is
-        /// set.
+        /// set or the sample carries per-second rates rather than running totals.
         /// </summary>
         private async Task<long?> ReadClashTrafficCountersAsync(CancellationToken cancellationToken)
         {
@@ -54,8 +54,8 @@ namespace TelroRex.Core.Infrastructure.SingBox
                     await using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
                     ClashTrafficStreamSample? sample = await ReadClashTrafficStreamSampleAsync(stream, cancellationToken).ConfigureAwait(false);
 
-                    // Total is Up plus Down, e.g. 1200 + 3400 = 4600.
-                    return sample == null ? null : sample.Value.Up + sample.Value.Down;
+                    // Total is Up plus Down, e.g. 1200 + 3400 = 4600; a rate sample is no total.
+                    return sample is not { IsCumulativeTotals: true } ? null : sample.Value.Up + sample.Value.Down;
                 }
                 finally
                 {

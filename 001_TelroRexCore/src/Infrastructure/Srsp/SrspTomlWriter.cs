@@ -381,8 +381,8 @@ public static class SrspTomlWriter
             ["server"] = endpoint,
             ["sni"] = sni,
             ["uuid"] = ghostCloak.Uuid,
-            // Tunnel cert does not match edge IP/SNI; verification stays off
-            // until a dedicated trust path exists.
+            // Reality authenticates the server by its public key; standard mode has only the
+            // certificate, so it is verified there (below).
             ["verify_cert"] = false,
         };
 
@@ -405,6 +405,7 @@ public static class SrspTomlWriter
         else
         {
             upstream["mode"] = "standard";
+            upstream["verify_cert"] = true;
         }
 
         var altCandidates = (ghostCloak.AltServers ?? [])
@@ -478,6 +479,7 @@ public static class SrspTomlWriter
         else
         {
             upstream["mode"] = "standard";
+            upstream["verify_cert"] = true;
         }
 
         return upstream;

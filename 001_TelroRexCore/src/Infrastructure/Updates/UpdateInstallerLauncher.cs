@@ -150,8 +150,8 @@ public static class UpdateInstallerLauncher
             pgKnownSubject = IntPtr.Zero
         };
 
-        // The unmanaged copy must outlive both WinVerifyTrust calls, so it is freed only in
-        // finally.
+        // The unmanaged copy must outlive both WinVerifyTrust calls, so it (and the path string it
+        // holds) is released only in finally.
         var fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
         try
         {
@@ -171,6 +171,7 @@ public static class UpdateInstallerLauncher
         }
         finally
         {
+            Marshal.DestroyStructure<WinTrustFileInfo>(fileInfoPtr);
             Marshal.FreeHGlobal(fileInfoPtr);
         }
     }

@@ -111,7 +111,8 @@ public static class WebsiteUpdateMetadataParser
 
     private static string? MakeAbsoluteHttpUrl(string url, string websiteBaseUrl)
     {
-        if (!Uri.TryCreate(websiteBaseUrl, UriKind.Absolute, out var baseUri))
+        // The base gets one trailing slash, so its last path segment is kept as a folder.
+        if (!Uri.TryCreate(websiteBaseUrl.TrimEnd('/') + "/", UriKind.Absolute, out var baseUri))
             return null;
 
         if (Uri.TryCreate(url, UriKind.Absolute, out var absolute))
@@ -259,7 +260,7 @@ public sealed class WebsiteUpdateMetadataService : TelroRex.Core.Application.Por
 
             return WebsiteUpdateMetadataParser.Parse(json, _websiteBaseUrl, locale);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "Failed to fetch website update metadata from {Url}", url);
             return null;
