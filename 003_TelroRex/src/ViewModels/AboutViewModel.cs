@@ -340,6 +340,9 @@ public sealed class AboutViewModel : ViewModelBase
         {
             UiDispatcher.BeginInvoke(() =>
             {
+                // The report hops twice, so it can arrive after the download has ended; it then
+                // leaves the completion or failure text alone.
+                if (!IsDownloading) return;
                 // An unknown total size reports 0 percent instead of dividing by zero.
                 var percentage = p.TotalBytes > 0 ? (double)p.BytesRead / p.TotalBytes * 100 : 0;
                 DownloadProgress = percentage;
@@ -529,9 +532,10 @@ public sealed class AboutViewModel : ViewModelBase
         try
         {
             var os = RuntimeInformation.OSDescription?.Trim() ?? Environment.OSVersion.ToString();
-            // Reports the OS bitness, not the process bitness; RuntimeInfo shows the process
+            // Reports the OS architecture, not the process one; RuntimeInfo shows the process
             // bitness.
-            var arch = Environment.Is64BitOperatingSystem ? "x86_64" : "x86";
+            var arch = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64"
+                : Environment.Is64BitOperatingSystem ? "x86_64" : "x86";
             var name = Environment.MachineName;
             return $"{os} {name}_{arch}";
         }

@@ -80,7 +80,7 @@ public sealed class ConnectionStatisticsViewModel : ViewModelBase
     private string _connectionDuration = "00:00:00";
 
     /// <summary>
-    /// Connection uptime as HH:mm:ss — recalculated on a 1s timer from wall clock (not from xray/stats),
+    /// Connection uptime as total hours:mm:ss — recalculated on a 1s timer from wall clock (not from xray/stats),
     /// so it keeps advancing even when Xray stats are empty or RPC is slow.
     /// </summary>
     public string ConnectionDuration
@@ -254,6 +254,10 @@ public sealed class ConnectionStatisticsViewModel : ViewModelBase
         try
         {
             var statistics = await _connectionManager.GetStatisticsAsync().ConfigureAwait(true);
+            // A disconnect during the await has already reset the display and the EMA, so a late
+            // result is dropped instead of writing the last speeds back.
+            if (_connectionManager.CurrentState != VpnConnectionState.Connected)
+                return;
 
             // Align timing reference with connected start: Xray duration can lag or mismatch
             // ConnectedAt; the 1s duration timer reads _connectedAtUtc via UpdateConnectionDurationTick.
@@ -337,8 +341,9 @@ public sealed class ConnectionStatisticsViewModel : ViewModelBase
         if (duration < TimeSpan.Zero)
             duration = TimeSpan.Zero;
 
-        // The "hh" format shows only the hours component, so a session past 24 h wraps back to 00.
-        ConnectionDuration = duration.ToString(@"hh\:mm\:ss");
+        // Whole hours are counted from TotalHours, so a session past 24 h shows e.g. 25:00:00
+        // instead of wrapping back to 00.
+        ConnectionDuration = $"{(int)duration.TotalHours:00}:{duration.Minutes:00}:{duration.Seconds:00}";
     }
 
     private async Task RefreshPingAsync()

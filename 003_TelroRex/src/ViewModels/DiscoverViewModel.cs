@@ -149,7 +149,7 @@ namespace TelroRex.ViewModels
 
         public bool IsEmpty => !IsLoading && ErrorMessage is null && ReleaseGroupsByDate.Count == 0;
 
-        public bool ShowNoDataMessage => !IsLoading && string.IsNullOrEmpty(ErrorMessage);
+        public bool ShowNoDataMessage => !IsLoading && string.IsNullOrEmpty(ErrorMessage) && ReleaseGroupsByDate.Count == 0;
 
         public IReadOnlyList<ProviderStatus> ProviderStatuses
         {

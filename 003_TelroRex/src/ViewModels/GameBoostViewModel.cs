@@ -89,8 +89,9 @@ public sealed class GameBoostViewModel : ViewModelBase
         ApplyCommand = new AsyncRelayCommand(ExecuteApplyAsync, () => !IsApplying);
         RemoveSelectedGameCommand = new RelayCommand(ExecuteRemoveSelectedGame, () => SelectedGame is not null && !IsApplying);
         RevealSelectedGameCommand = new RelayCommand(ExecuteRevealSelectedGame, () => SelectedGame?.PrimaryExePath is not null && !IsApplying);
-        // This command has no CanExecute guard, so toggling stays possible while an apply runs.
-        ToggleSelectedGameEnabledCommand = new RelayCommand<ConfiguredGameItem?>(ExecuteToggleSelectedGameEnabled);
+        // Toggling is blocked during applying, so a toggle saved mid-apply cannot be undone by the
+        // apply's roll-back.
+        ToggleSelectedGameEnabledCommand = new RelayCommand<ConfiguredGameItem?>(ExecuteToggleSelectedGameEnabled, _ => !IsApplying);
         BackCommand = new RelayCommand(ExecuteBack);
 
         LoadPersistedSettings();
@@ -165,6 +166,7 @@ public sealed class GameBoostViewModel : ViewModelBase
             RefreshServersCommand.NotifyCanExecuteChanged();
             RemoveSelectedGameCommand.NotifyCanExecuteChanged();
             RevealSelectedGameCommand.NotifyCanExecuteChanged();
+            ToggleSelectedGameEnabledCommand.NotifyCanExecuteChanged();
         }
     }
 
@@ -646,7 +648,7 @@ public sealed class GameBoostViewModel : ViewModelBase
                     _userSettingsProvider.GameBoost = previousSettings;
                     // The earlier runtime state is kept but marked not applied, and the connect
                     // error is recorded. BuildApplyStatusMessage gives LastError priority, so this
-                    // error stays on screen.
+                    // error stays on screen until the next runtime update clears it.
                     _userSettingsProvider.GameBoostRuntimeState = previousRuntimeState with
                     {
                         Applied = false,
@@ -658,6 +660,14 @@ public sealed class GameBoostViewModel : ViewModelBase
                     StatusMessage = GetString("GameBoost.ApplyFailed");
                     return;
                 }
+
+                // The reconnect carried the saved settings into the live session, so the state is
+                // marked applied and an earlier "connect to apply" warning is dropped.
+                _userSettingsProvider.GameBoostRuntimeState = _userSettingsProvider.GameBoostRuntimeState with
+                {
+                    Applied = true,
+                    LastWarning = null,
+                };
             }
             else
             {
@@ -876,11 +886,12 @@ public sealed class GameBoostViewModel : ViewModelBase
     private void UpdateRuntimeStateFromSettings(bool? applied = null, string? lastWarning = null)
     {
         var enabledGameCount = ConfiguredGames.Count(item => item.IsEnabled);
-        // The with-expression copies LastError unchanged, so a recorded apply error keeps priority
-        // in the status text until something replaces the runtime state.
+        // A recorded apply error is cleared here, so it does not outlive the next save, apply or
+        // connection; a failed reconnect records its error again after this update.
         var runtime = _userSettingsProvider.GameBoostRuntimeState with
         {
             Enabled = IsEnabled,
+            LastError = null,
             Applied = applied ?? _userSettingsProvider.GameBoostRuntimeState.Applied,
             ActiveMainServerId = _connectionManager.CurrentServer?.Id,
             ActiveGameServerId = IsAutoServer

@@ -88,6 +88,8 @@ public sealed class LoginViewModel : ViewModelBase
         set
         {
             Set(ref _email, value);
+            // CodeDestinationText is computed from Email, so its change is raised here too.
+            OnPropertyChanged(nameof(CodeDestinationText));
             SendCodeCommand.NotifyCanExecuteChanged();
             LoginCommand.NotifyCanExecuteChanged();
         }
@@ -200,6 +202,8 @@ public sealed class LoginViewModel : ViewModelBase
         private set
         {
             Set(ref _isLoggingIn, value);
+            // CanResendCode is computed from IsLoggingIn, so its change is raised here too.
+            OnPropertyChanged(nameof(CanResendCode));
             LoginCommand.NotifyCanExecuteChanged();
             SendCodeCommand.NotifyCanExecuteChanged();
             GoogleLoginCommand.NotifyCanExecuteChanged();

@@ -389,10 +389,11 @@ public sealed class ServerListViewModel : ViewModelBase
         {
             // Servers are pinged one at a time, so the total time grows with the list, up to 3
             // seconds for each server that does not answer. A port of zero or below falls back to
-            // 443.
+            // 443. ConfigureAwait(true) resumes on the UI thread (the load starts this method
+            // there), so _allServers is never written while ApplyFilter enumerates it.
             var pingMs = await _pingService
                 .TcpPingAsync(server.Endpoint, server.Port > 0 ? server.Port : 443, timeout)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
             // A null result, such as a timeout or refused connection, leaves the entry unchanged.
             // The server keeps its earlier ping value rather than being cleared.
             if (pingMs.HasValue)
@@ -405,8 +406,8 @@ public sealed class ServerListViewModel : ViewModelBase
                 if (allIndex >= 0)
                     _allServers[allIndex] = updated;
 
-                // After ConfigureAwait(false) this code may run off the UI thread. FilteredServers
-                // is bound to the view, so it is changed only through the dispatcher.
+                // FilteredServers is bound to the view, so it is changed only through the
+                // dispatcher.
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     var filteredList = FilteredServers.ToList();

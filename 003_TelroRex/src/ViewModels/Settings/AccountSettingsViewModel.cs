@@ -164,17 +164,19 @@ public sealed class AccountSettingsViewModel : ViewModelBase
     {
         try
         {
+            AccountError = null;
             // A forced refresh asks the subscription service for fresh data; otherwise whatever it
-            // already holds is used. Any failure is swallowed, so the labels keep their previous
-            // values.
+            // already holds is used. A failure is logged and shown, and the labels keep their
+            // previous values.
             var subscription = forceRefresh
                 ? await _subscriptionService.RefreshCurrentSubscriptionAsync().ConfigureAwait(true)
                 : await _subscriptionService.GetCurrentSubscriptionAsync().ConfigureAwait(true);
             ApplySubscriptionInfo(subscription, clearWhenMissing);
         }
-        catch
+        catch (Exception ex)
         {
-            // Ignore load failures.
+            _logger.LogError(ex, "Load account info failed");
+            AccountError = "Failed to load account info: " + ex.Message;
         }
     }
 

@@ -27,8 +27,8 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
     private string? _logContent;
 
     /// <summary>
-    /// Adblock and DNS Shield start enabled, the same defaults used when loading from the server
-    /// fails.
+    /// Adblock and DNS Shield start enabled until the server's values are loaded; when loading
+    /// fails, the switches stored in the user settings are shown instead.
     /// </summary>
     private bool _isAdblockEnabled = true;
     private bool _isDnsShieldEnabled = true;
@@ -240,13 +240,15 @@ public sealed class ConnectionSettingsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Adblock/DNS API unavailable, using defaults");
-            // Resetting to true here also tries to save true to the server whenever the current
-            // value was false.
-            IsAdblockEnabled = true;
-            IsDnsShieldEnabled = true;
+            _logger.LogWarning(ex, "Adblock/DNS API unavailable, using the stored switches");
+            // The fields take the switches stored in the user settings directly, not through the
+            // setters, so a failed read saves nothing over the user's choice.
+            _isAdblockEnabled = _userSettings.AdblockEnabled;
+            _isDnsShieldEnabled = _userSettings.DnsShieldEnabled;
+            OnPropertyChanged(nameof(IsAdblockEnabled));
+            OnPropertyChanged(nameof(IsDnsShieldEnabled));
             ConnectionPrefsError = GetString("Settings.PrefsLoadFailed")
-                ?? "Could not load Adblock/DNS from server. Using defaults.";
+                ?? "Could not load Adblock/DNS from server. Using the stored switches.";
         }
         finally
         {
