@@ -90,7 +90,9 @@ namespace TelroRex.Views
                 var container = ReleaseGroupsList.ItemContainerGenerator.ContainerFromItem(groups[i]) as FrameworkElement;
                 if (container == null || container.IsVisible != true) continue;
 
-                var pt = container.TransformToAncestor(sv).Transform(new Point(0, 0));
+                // Measured against the scrolled list, not the viewer, so the top is in content
+                // coordinates like the vertical offset it is compared with.
+                var pt = container.TransformToAncestor(ReleaseGroupsList).Transform(new Point(0, 0));
                 var top = pt.Y;
 
                 // The first group overlapping the top half of the viewport wins; with offset 400

@@ -118,12 +118,17 @@ public static class ContentTransitions
     /// </summary>
     private static void Play(FrameworkElement fe)
     {
+        // A finished transition holds its end values over the base values, so the held
+        // animations are removed first; otherwise the resets below would not show and the next
+        // transition would run from 1 to 1 and from 0 to 0.
+        fe.BeginAnimation(UIElement.OpacityProperty, null);
         // Hide the incoming content; it fades back in while the translate slide runs.
         fe.Opacity = 0;
 
         var translate = GetTranslate(fe);
         if (translate != null)
         {
+            translate.BeginAnimation(TranslateTransform.YProperty, null);
             // Start the new content slightly lower so it eases up into place.
             translate.Y = 10;
         }
@@ -138,8 +143,8 @@ public static class ContentTransitions
         {
             EasingFunction = easing
         };
-        // SnapshotAndReplace starts from the current animated value, so a swap during a running
-        // transition restarts cleanly instead of queuing.
+        // The held or running animation was removed above, so the fade starts from the reset
+        // value; SnapshotAndReplace makes a swap restart cleanly instead of queuing.
         fe.BeginAnimation(UIElement.OpacityProperty, fade, HandoffBehavior.SnapshotAndReplace);
 
         if (translate != null)

@@ -59,6 +59,7 @@ public partial class AuthPhoneInputControl : UserControl
     private Border? _countryPopupRoot;
     private bool _isUpdatingText;
     private bool _ignoreNextOutsideClose;
+    private Window? _popupOwner;
     private const double FlagWidth = 28;
     private const double FlagHeight = 21;
     private const double FlagCornerRadius = 4;
@@ -119,14 +120,16 @@ public partial class AuthPhoneInputControl : UserControl
         var country = SelectedPhoneCountry;
         if (country is null) return;
 
-        // The bound PhoneNationalNumber is not rewritten here. Only the displayed text is filtered
-        // and cut to the country's length.
+        // The bound PhoneNationalNumber is rewritten with the filtered digits cut to the country's
+        // length, so a shorter country leaves no hidden digits to be submitted or deleted.
         var digits = NormalizeDigits(PhoneNationalNumber, country);
         var formatted = PhoneNumberFormatter.FormatNationalDigits(digits, country);
         var targetDigitIndex = digitCaretIndex ?? digits.Length;
 
-        // Keeps PhoneBox_TextChanged from reacting to this programmatic change to Text.
+        // Keeps OnPhoneNationalNumberChanged and PhoneBox_TextChanged from reacting to these
+        // programmatic changes.
         _isUpdatingText = true;
+        PhoneNationalNumber = digits;
         PhoneBox.Text = formatted;
         // Maps a position counted in digits to a position in the formatted text. With digits
         // "12345" shown as "123 45", digit index 4 is expected to land after the '4', past the
@@ -209,6 +212,9 @@ public partial class AuthPhoneInputControl : UserControl
     private void PhoneBox_TextChanged(object sender, TextChangedEventArgs e)
     {
         if (_isUpdatingText) return;
+        // Cut, undo and redo change the text without passing the input handlers above, so the
+        // digits are read back from the text to keep PhoneNationalNumber in step with the display.
+        ApplyDigits(new string(PhoneBox.Text.Where(char.IsDigit).ToArray()), GetDigitIndexBeforeCaret());
         UpdatePlaceholderVisibility();
     }
 
@@ -480,12 +486,16 @@ public partial class AuthPhoneInputControl : UserControl
         // closes from the picker or a row.
         var owner = Window.GetWindow(this);
         if (owner is null) return;
+        _popupOwner = owner;
         owner.PreviewMouseDown += Window_PreviewMouseDownForCountryPopup;
     }
 
     private void UnhookPopupOutsideClose()
     {
-        var owner = Window.GetWindow(this);
+        // The window hooked at opening is used, because the control may have left it since and
+        // Window.GetWindow would then find none.
+        var owner = _popupOwner;
+        _popupOwner = null;
         if (owner is null) return;
         owner.PreviewMouseDown -= Window_PreviewMouseDownForCountryPopup;
     }
