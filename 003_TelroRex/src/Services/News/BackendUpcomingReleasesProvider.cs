@@ -51,11 +51,11 @@ internal sealed class BackendUpcomingReleasesProvider : INewsProvider
         // One UTC instant is captured up front, so the query window and IsUpcoming are judged
         // against the same moment.
         var now = DateTimeOffset.UtcNow;
-        // Dates are formatted as yyyy-MM-dd; with 3 months ahead and today 2025-01-31 the range
-        // ends 2025-04-30, as AddMonths clamps to the month's last day.
+        // Dates are formatted as yyyy-MM-dd in the invariant culture; with 3 months ahead and
+        // today 2025-01-31 the range ends 2025-04-30, as AddMonths clamps to the month's last day.
         var from = now.Date;
         var to = from.AddMonths(_monthsAhead);
-        var query = $"?from={from:yyyy-MM-dd}&to={to:yyyy-MM-dd}&limit={_maxItems}";
+        var query = string.Create(CultureInfo.InvariantCulture, $"?from={from:yyyy-MM-dd}&to={to:yyyy-MM-dd}&limit={_maxItems}");
         var baseStr = _baseUrl.ToString().TrimEnd('/');
         byte[]? bytes = null;
         // Try both paths: с query (фильтр по дате), затем без query (редкий API: только path).
@@ -75,7 +75,7 @@ internal sealed class BackendUpcomingReleasesProvider : INewsProvider
                         break;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
                     _logger?.LogDebug(ex, "Backend releases: failed {Uri}", uri);
                 }
@@ -134,7 +134,7 @@ internal sealed class BackendUpcomingReleasesProvider : INewsProvider
                 if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(slug) ||
                     string.IsNullOrWhiteSpace(releasedOn) ||
                     !DateTime.TryParse(releasedOn, CultureInfo.InvariantCulture,
-                        DateTimeStyles.AssumeUniversal, out var rel))
+                        DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var rel))
                 {
                     continue;
                 }

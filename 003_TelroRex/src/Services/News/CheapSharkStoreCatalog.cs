@@ -61,8 +61,8 @@ internal sealed class CheapSharkStoreCatalog
 
     /// <summary>
     /// Lookup order is the in-memory map, then the disk file if it is still within the TTL, then
-    /// the network. Every path leaves _cached set, so later calls never go to disk or network again
-    /// in this instance.
+    /// the network. Every path but a cancellation by the caller leaves _cached set, so later calls
+    /// never go to disk or network again in this instance.
     /// </summary>
     private async Task<Dictionary<int, string>> GetMapAsync(CancellationToken ct)
     {
@@ -93,12 +93,12 @@ internal sealed class CheapSharkStoreCatalog
             await SaveDiskAsync(map, ct).ConfigureAwait(false);
             return map;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             // The empty map is cached too, so after a failed download every name resolves to null
-            // for the life of this instance.
+            // for the life of this instance; a failed save keeps the downloaded map.
             _logger.LogDebug(ex, "Failed to load CheapShark store catalog");
-            _cached = new Dictionary<int, string>();
+            _cached ??= new Dictionary<int, string>();
             return _cached;
         }
     }

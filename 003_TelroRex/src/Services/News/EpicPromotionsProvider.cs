@@ -201,7 +201,7 @@ internal sealed class EpicPromotionsProvider : INewsProvider
             return false;
         foreach (var c in s)
         {
-            if (!char.IsLetterOrDigit(c) || (c is > 'f' and > 'F'))
+            if (!char.IsAsciiHexDigit(c))
                 return false;
         }
 

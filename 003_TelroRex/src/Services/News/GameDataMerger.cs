@@ -180,8 +180,8 @@ public static class GameDataMerger
             if (!string.IsNullOrWhiteSpace(item.Platform))
             {
                 // "PC, PS5" -> {"PC", "PS5"}
-                var parts = item.Platform.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                // Splits on spaces too, so "Xbox Series X" becomes "Xbox", "Series", "X".
+                var parts = item.Platform.Split(new[] { ',', '•' }, StringSplitOptions.RemoveEmptyEntries);
+                // Splits on commas and on RAWG's " • " only, so "Xbox Series X" stays one name.
                 foreach (var p in parts) platforms.Add(p.Trim().TrimEnd(','));
             }
             else

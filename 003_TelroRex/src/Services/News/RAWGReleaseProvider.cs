@@ -32,14 +32,15 @@ internal sealed class RAWGReleaseProvider : INewsProvider
 
     public async Task<IReadOnlyList<NewsItem>> FetchAsync(CancellationToken cancellationToken)
     {
-        // Any failure (network, bad JSON, malformed slug URI) yields an empty list rather than an
-        // exception, so callers cannot tell an error from an empty result.
+        // Any failure (network, bad JSON, malformed slug URI) but a cancellation by the caller
+        // yields an empty list rather than an exception, so callers cannot tell an error from an
+        // empty result.
         try
         {
             var now = DateTimeOffset.UtcNow;
             var endDate = now.AddMonths(_monthsAhead);
-            var minDate = now.ToString("yyyy-MM-dd");
-            var maxDate = endDate.ToString("yyyy-MM-dd");
+            var minDate = now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            var maxDate = endDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
             // The key is escaped so reserved characters in it cannot break the query string; the
             // date range runs from today to today plus the window, e.g. 2 months gives a span of
@@ -71,9 +72,9 @@ internal sealed class RAWGReleaseProvider : INewsProvider
                     continue;
 
                 DateTimeOffset? parsedReleaseDate = null;
-                // AssumeUniversal plus a zero offset keeps a bare "2025-03-14" at midnight UTC
-                // instead of shifting it by the local zone.
-                if (!string.IsNullOrWhiteSpace(releaseDate) && DateTime.TryParse(releaseDate, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed))
+                // AssumeUniversal with AdjustToUniversal plus a zero offset keeps a bare
+                // "2025-03-14" at midnight UTC instead of shifting it by the local zone.
+                if (!string.IsNullOrWhiteSpace(releaseDate) && DateTime.TryParse(releaseDate, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out var parsed))
                 {
                     parsedReleaseDate = new DateTimeOffset(parsed, TimeSpan.Zero);
                 }
@@ -137,7 +138,7 @@ internal sealed class RAWGReleaseProvider : INewsProvider
             // end.
             return items.OrderBy(i => i.EventAt ?? DateTimeOffset.MaxValue).ToArray();
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             return Array.Empty<NewsItem>();
         }

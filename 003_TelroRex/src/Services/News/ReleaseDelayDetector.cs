@@ -48,9 +48,9 @@ public static class ReleaseDelayDetector
             // the announcement branch.
             if (!string.IsNullOrWhiteSpace(prevDateStr) && prevDateStr != "TBA")
             {
-                if (string.IsNullOrWhiteSpace(relDateStr) || relDateStr == "TBA")
+                if (relDateStr == "TBA")
                 {
-                    // Date removed or set to TBA
+                    // Date set to TBA
                     var delayItem = new NewsItem
                     {
                         Kind = NewsItemKind.Delay,

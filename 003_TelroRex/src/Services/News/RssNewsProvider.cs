@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -47,7 +48,7 @@ internal sealed class RssNewsProvider : INewsProvider
                 var parsed = ParseFeed(bytes, feedUri, _maxItems, _maxSummaryChars);
                 items.AddRange(parsed);
             }
-            catch
+            catch when (!cancellationToken.IsCancellationRequested)
             {
                 // Swallow individual feed failures.
             }
@@ -152,9 +153,10 @@ internal sealed class RssNewsProvider : INewsProvider
                 case "pubDate": // RSS 2.0
                 case "updated": // Atom
                 case "published": // Atom
-                    // Parsed with the current culture; an unparseable date leaves pub null and the
-                    // item is stamped with the fetch time.
-                    if (pub is null && DateTimeOffset.TryParse(ReadElementTextSafe(r), out var dt))
+                    // Parsed with the invariant culture, as feeds write English day and month
+                    // names; an unparseable date leaves pub null and the item is stamped with the
+                    // fetch time.
+                    if (pub is null && DateTimeOffset.TryParse(ReadElementTextSafe(r), CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
                         pub = dt;
                     break;
             }
@@ -203,15 +205,19 @@ internal sealed class RssNewsProvider : INewsProvider
     }
 
     /// <summary>
-    /// Returns null instead of throwing on mixed or nested content; it also advances the reader
-    /// past the end element.
+    /// Returns null instead of throwing on mixed or nested content; it leaves the reader on the
+    /// element's end, so the caller's next Read lands on the following node even when no
+    /// whitespace separates them.
     /// </summary>
     private static string? ReadElementTextSafe(XmlReader reader)
     {
         try
         {
-            // Reads current element's text and moves past its end element.
-            return reader.ReadElementContentAsString();
+            // Reads current element's text through a subtree reader, whose disposal stops this
+            // reader on the end element.
+            using var element = reader.ReadSubtree();
+            element.Read();
+            return element.ReadElementContentAsString();
         }
         catch
         {
@@ -229,13 +235,13 @@ internal sealed class RssNewsProvider : INewsProvider
             {
                 // If it's an element form, consume to end
                 if (!reader.IsEmptyElement)
-                    reader.ReadElementContentAsString();
+                    ReadElementTextSafe(reader);
 
                 return href;
             }
 
             // RSS: text content
-            return reader.ReadElementContentAsString();
+            return ReadElementTextSafe(reader);
         }
         catch
         {

@@ -200,7 +200,7 @@ internal sealed class SteamMultiCurrencySpecialsProvider : INewsProvider
                 }
             }
         }
-        catch
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             // keep deals even if release categories fail
         }
