@@ -15,6 +15,7 @@ public sealed class UpdateTests : IAsyncLifetime
     private BackendStub _backend = null!;
     private WebsiteUpdateMetadataService _metadata = null!;
     private UpdateDownloadService _download = null!;
+    private readonly IHttpClientFactory _http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
 
     public async Task InitializeAsync()
     {
@@ -23,9 +24,8 @@ public sealed class UpdateTests : IAsyncLifetime
         await File.WriteAllBytesAsync(_installer, _bytes);
         _backend = await BackendStub.StartAsync("http://127.0.0.1:0");
         _backend.SetInstaller(_installer, "2.1.0", "Faster connects");
-        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        _metadata = new WebsiteUpdateMetadataService(http, NullLogger<WebsiteUpdateMetadataService>.Instance, _backend.BaseUrl);
-        _download = new UpdateDownloadService(http, NullLogger<UpdateDownloadService>.Instance);
+        _metadata = new WebsiteUpdateMetadataService(_http, NullLogger<WebsiteUpdateMetadataService>.Instance, _backend.BaseUrl);
+        _download = new UpdateDownloadService(_http, NullLogger<UpdateDownloadService>.Instance);
     }
 
     public async Task DisposeAsync()
@@ -88,8 +88,7 @@ public sealed class UpdateTests : IAsyncLifetime
     {
         using var silent = new TcpListener(IPAddress.Loopback, 0);
         silent.Start();
-        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-        var metadata = new WebsiteUpdateMetadataService(http, NullLogger<WebsiteUpdateMetadataService>.Instance,
+        var metadata = new WebsiteUpdateMetadataService(_http, NullLogger<WebsiteUpdateMetadataService>.Instance,
             $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
 
         Assert.False((await metadata.CheckForUpdateAsync("1.0.0")).HasUpdate);
