@@ -91,34 +91,34 @@ public static class SrspTomlWriter
         ArgumentNullException.ThrowIfNull(inputs);
 
         var ghostCloak = ResolveGhostCloakCredentials(inputs.Credentials);
-        var gamePassServer = inputs.GameBoost?.UsesDedicatedOutbound == true
+        var dedicatedGameServer = inputs.GameBoost?.UsesDedicatedOutbound == true
             ? inputs.GameBoost.DedicatedServer
             : null;
-        var gamePassCredentials = inputs.GameBoost?.UsesDedicatedOutbound == true
+        var dedicatedGameCredentials = inputs.GameBoost?.UsesDedicatedOutbound == true
             ? inputs.GameBoost.DedicatedCredentials
             : null;
-        var dedicatedGameGhostCloak = gamePassCredentials is null
+        var dedicatedGameGhostCloak = dedicatedGameCredentials is null
             ? null
-            : ResolveGhostCloakCredentials(gamePassCredentials);
+            : ResolveGhostCloakCredentials(dedicatedGameCredentials);
         var gameBoostProcessNames = BuildGameBoostProcessNames(inputs.GameBoost);
-        var shoppingPassServer = inputs.ShoppingBoost?.UsesDedicatedOutbound == true
+        var dedicatedShoppingServer = inputs.ShoppingBoost?.UsesDedicatedOutbound == true
             ? inputs.ShoppingBoost.DedicatedServer
             : null;
-        var shoppingPassCredentials = inputs.ShoppingBoost?.UsesDedicatedOutbound == true
+        var dedicatedShoppingCredentials = inputs.ShoppingBoost?.UsesDedicatedOutbound == true
             ? inputs.ShoppingBoost.DedicatedCredentials
             : null;
-        var dedicatedShoppingGhostCloak = shoppingPassCredentials is null
+        var dedicatedShoppingGhostCloak = dedicatedShoppingCredentials is null
             ? null
-            : ResolveGhostCloakCredentials(shoppingPassCredentials);
-        var kimiPassServer = inputs.KimiRoute?.UsesDedicatedOutbound == true
+            : ResolveGhostCloakCredentials(dedicatedShoppingCredentials);
+        var dedicatedKimiServer = inputs.KimiRoute?.UsesDedicatedOutbound == true
             ? inputs.KimiRoute.DedicatedServer
             : null;
-        var kimiPassCredentials = inputs.KimiRoute?.UsesDedicatedOutbound == true
+        var dedicatedKimiCredentials = inputs.KimiRoute?.UsesDedicatedOutbound == true
             ? inputs.KimiRoute.DedicatedCredentials
             : null;
-        var dedicatedKimiGhostCloak = kimiPassCredentials is null
+        var dedicatedKimiGhostCloak = dedicatedKimiCredentials is null
             ? null
-            : ResolveGhostCloakCredentials(kimiPassCredentials);
+            : ResolveGhostCloakCredentials(dedicatedKimiCredentials);
 
         var table = new TomlTable
         {
@@ -156,12 +156,10 @@ public static class SrspTomlWriter
         table["game_p2p_suppress_ttl_secs"] = gameBoostProcessNames.Length == 0
             ? PositiveOrDefault(inputs.SmartModeRemoteConfig?.GameP2PSuppressTtlSecs, DefaultGameP2PSuppressTtlSecs)
             : 3_600L;
-        var gameServicesDirectByDefault = DefaultGameServicesDirectByDefault;
-        var gameBoostRequiresExplicitOptIn = DefaultGameBoostRequiresExplicitOptIn;
         if (!inputs.LegacyDaemonCompatibility)
         {
-            table["game_services_direct_by_default"] = gameServicesDirectByDefault;
-            table["gameboost_requires_explicit_opt_in"] = gameBoostRequiresExplicitOptIn;
+            table["game_services_direct_by_default"] = DefaultGameServicesDirectByDefault;
+            table["gameboost_requires_explicit_opt_in"] = DefaultGameBoostRequiresExplicitOptIn;
             table["native_udp_game_realtime_enabled"] = nativeUdpEnabled && gameBoostProcessNames.Length > 0;
             if (gameBoostProcessNames.Length > 0)
             {
@@ -189,21 +187,21 @@ public static class SrspTomlWriter
                 includeTlsFingerprint: !inputs.LegacyDaemonCompatibility),
         };
 
-        if (gamePassServer is not null && dedicatedGameGhostCloak is not null)
+        if (dedicatedGameServer is not null && dedicatedGameGhostCloak is not null)
         {
             upstreams.Add(
                 BuildUpstreamTable(
                     GameUpstreamId,
-                    gamePassServer,
+                    dedicatedGameServer,
                     dedicatedGameGhostCloak,
                     includeTlsFingerprint: !inputs.LegacyDaemonCompatibility));
         }
 
-        if (shoppingPassServer is not null && dedicatedShoppingGhostCloak is not null)
+        if (dedicatedShoppingServer is not null && dedicatedShoppingGhostCloak is not null)
         {
             var shoppingUpstream = BuildUpstreamTable(
                 ShoppingUpstreamId,
-                shoppingPassServer,
+                dedicatedShoppingServer,
                 dedicatedShoppingGhostCloak,
                 includeTlsFingerprint: !inputs.LegacyDaemonCompatibility);
             if (!inputs.LegacyDaemonCompatibility)
@@ -214,11 +212,11 @@ public static class SrspTomlWriter
             upstreams.Add(shoppingUpstream);
         }
 
-        if (kimiPassServer is not null && dedicatedKimiGhostCloak is not null)
+        if (dedicatedKimiServer is not null && dedicatedKimiGhostCloak is not null)
         {
             var kimiUpstream = BuildUpstreamTable(
                 KimiUpstreamId,
-                kimiPassServer,
+                dedicatedKimiServer,
                 dedicatedKimiGhostCloak,
                 includeTlsFingerprint: !inputs.LegacyDaemonCompatibility);
             if (!inputs.LegacyDaemonCompatibility)
@@ -371,7 +369,6 @@ public static class SrspTomlWriter
     {
         var endpoint = ResolveUpstreamServer(server, ghostCloak, ghostCloak.Port > 0 ? ghostCloak.Port : server.Port);
         var masqueradeDomain = ghostCloak.EffectiveMasqueradeDomain;
-        var sni = masqueradeDomain;
         var normalizedPublicKey = NormalizeRealityPublicKeyHex(ghostCloak.EffectiveRealityPublicKey);
         var transportMode = NormalizeTransportMode(ghostCloak.TransportMode, normalizedPublicKey);
 
@@ -379,7 +376,7 @@ public static class SrspTomlWriter
         {
             ["id"] = id,
             ["server"] = endpoint,
-            ["sni"] = sni,
+            ["sni"] = masqueradeDomain,
             ["uuid"] = ghostCloak.Uuid,
             // Reality authenticates the server by its public key; standard mode has only the
             // certificate, so it is verified there (below).
@@ -692,9 +689,9 @@ public static class SrspTomlWriter
         return key.ToLowerInvariant();
     }
 
-    internal static string ResolveRealityPublicKey(VpnServerEntity server, VlessCredentials ghostCloak)
+    internal static string ResolveRealityPublicKey(VpnServerEntity server, VlessCredentials vless)
     {
-        return NormalizeRealityPublicKeyHex(ghostCloak.PublicKey);
+        return NormalizeRealityPublicKeyHex(vless.PublicKey);
     }
 
     internal static string NormalizeHostToken(string? raw)
