@@ -21,8 +21,7 @@ public static class DefaultProxyDomains
             return Array.Empty<string>();
 
         using var reader = new StreamReader(stream);
-        var text = reader.ReadToEnd();
-        return text
+        return reader.ReadToEnd()
             .Split(NewLineChars, StringSplitOptions.RemoveEmptyEntries)
             .Select(s => s.Trim().TrimEnd(','))
             .Where(s => !string.IsNullOrWhiteSpace(s))

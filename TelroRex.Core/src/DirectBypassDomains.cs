@@ -28,9 +28,8 @@ public static class DirectBypassDomains
 
     private static string[] LoadBypassHosts()
     {
-        var sources = LazyRawLines.Value;
         var list = new List<string>();
-        foreach (var d in sources)
+        foreach (var d in LazyRawLines.Value)
         {
             list.Add("*." + d);
             list.Add(d);
@@ -48,8 +47,7 @@ public static class DirectBypassDomains
             return Array.Empty<string>();
 
         using var reader = new StreamReader(stream);
-        var text = reader.ReadToEnd();
-        return text
+        return reader.ReadToEnd()
             .Split(NewLineChars, StringSplitOptions.RemoveEmptyEntries)
             .Select(s => s.Trim().TrimEnd(','))
             .Where(s => !string.IsNullOrWhiteSpace(s) && !s.StartsWith('#'))

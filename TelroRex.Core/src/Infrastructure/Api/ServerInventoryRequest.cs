@@ -20,8 +20,7 @@ internal static class ServerInventoryRequest
 
             try
             {
-                var response = await client.GetAsync(ApiEndpoints.MeApi.Servers, timeoutCts.Token).ConfigureAwait(false);
-                return response;
+                return await client.GetAsync(ApiEndpoints.MeApi.Servers, timeoutCts.Token).ConfigureAwait(false);
             }
             catch (HttpRequestException ex) when (attempt == 0)
             {

@@ -53,5 +53,5 @@ public sealed class WindowsDirectDiagnosticBackend : IDirectDiagnosticBackend
     /// serves as both executable location and working directory.
     /// </summary>
     public IDirectChild Start(string runtimeDirectory, string requestPath, CancellationToken cancellationToken)
-        => WindowsDirectChild.StartDiagnostic(Path.Combine(runtimeDirectory, "valredor-direct.exe"), new[] { $"--diagnostic-file={requestPath}" }, runtimeDirectory, cancellationToken);
+        => WindowsDirectChild.StartDiagnostic(Path.Combine(runtimeDirectory, DirectRuntime.HelperFileName), new[] { $"--diagnostic-file={requestPath}" }, runtimeDirectory, cancellationToken);
 }

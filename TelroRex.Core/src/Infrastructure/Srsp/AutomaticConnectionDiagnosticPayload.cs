@@ -125,7 +125,7 @@ internal static class AutomaticConnectionDiagnosticPlatform
         if (!bundle.TryGetProperty("platform_attempts", out var platform))
             return (items, 0);
         // The source is limited to 64 entries, and each entry to 64 spans.
-        if (platform.GetArrayLength() > 64)
+        if (platform.GetArrayLength() > SrspConnectionDiagnosticHistory.MaxAttempts)
             throw new InvalidDataException("Platform source exceeds capacity.");
         ulong dropped = bundle.TryGetProperty("platform_attempts_dropped", out var producerDropped)
             ? producerDropped.GetUInt64() : 0;
@@ -139,7 +139,7 @@ internal static class AutomaticConnectionDiagnosticPlatform
             if (source.GetProperty("platform").GetString() != "windows" || source.GetProperty("scope").GetString() != "platform_connect")
                 throw new InvalidDataException("Invalid platform metadata.");
             var readSpans = source.GetProperty("spans");
-            if (readSpans.GetArrayLength() > 64)
+            if (readSpans.GetArrayLength() > SrspConnectionDiagnosticHistory.MaxAttempts)
                 throw new InvalidDataException("Platform spans exceed capacity.");
             var spans = new JsonArray();
             var spanIdentities = new HashSet<uint>();

@@ -5,7 +5,7 @@ namespace TelroRex.Core.Infrastructure.Srsp;
 
 internal static class SrspDnsEndpoint
 {
-    internal static IPAddress Select(int port = 53, IEnumerable<IPAddress>? candidates = null)
+    internal static IPAddress Select(int port = SrspTomlWriter.DefaultDnsListenPort, IEnumerable<IPAddress>? candidates = null)
     {
         candidates ??= Enumerable.Range(1, 8).Select(last => IPAddress.Parse($"127.0.0.{last}"));
         SocketException? lastError = null;
@@ -39,7 +39,6 @@ internal static class SrspDnsEndpoint
             }
         }
 
-        const string reason = "port_collision";
-        throw new SrspDaemonStartException(reason, $"local_dns_port_collision: UDP/TCP port {port} is unavailable on all DNS loopback addresses; socket_error={lastError?.SocketErrorCode}; no other process was stopped.");
+        throw new SrspDaemonStartException("port_collision", $"local_dns_port_collision: UDP/TCP port {port} is unavailable on all DNS loopback addresses; socket_error={lastError?.SocketErrorCode}; no other process was stopped.");
     }
 }

@@ -86,8 +86,7 @@ public sealed class UpdateDownloadService : IUpdateDownloadService
         var existingBytes = 0L;
         if (File.Exists(partialPath))
         {
-            var partialInfo = new FileInfo(partialPath);
-            existingBytes = partialInfo.Length;
+            existingBytes = new FileInfo(partialPath).Length;
             _logger.LogInformation(
                 "Resuming download from byte {Offset}",
                 existingBytes);
