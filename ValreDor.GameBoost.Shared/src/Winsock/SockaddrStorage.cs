@@ -58,7 +58,7 @@ internal static class SockaddrHelpers
         byte[] addr = span.Slice(8, 16).ToArray();
         uint scope = MemoryMarshal.Read<uint>(span.Slice(24, 4));
 
-        var ip = new IPAddress(addr, scopeid: (long)scope);
+        var ip = new IPAddress(addr, scopeid: scope);
         var hostPort = (ushort)IPAddress.NetworkToHostOrder((short)port);
         return new IPEndPoint(ip, hostPort);
     }
