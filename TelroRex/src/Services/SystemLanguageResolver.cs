@@ -67,10 +67,10 @@ public static class SystemLanguageResolver
             return culture.Name;
         }
         // Base code match (e.g. fr-CA -> fr, de-AT -> de)
-        var two = culture.TwoLetterISOLanguageName;
+        var twoLetterCode = culture.TwoLetterISOLanguageName;
         // For example, de-AT gives "de", which is returned only when "de" itself is in the
         // supported list.
-        if (!SupportedCodes.Contains(two)) return null;
-        return two;
+        if (!SupportedCodes.Contains(twoLetterCode)) return null;
+        return twoLetterCode;
     }
 }

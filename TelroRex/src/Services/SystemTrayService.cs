@@ -78,10 +78,10 @@ namespace TelroRex.Services
                 };
 
                 _notifyIcon.MouseClick += OnNotifyIconMouseClick;
-                _notifyIcon.DoubleClick += (_, _) => UI(ShowMainWindow);
+                _notifyIcon.DoubleClick += (_, _) => RunOnUiThread(ShowMainWindow);
 
                 // Create WPF tray menu
-                UI(CreateTrayMenu);
+                RunOnUiThread(CreateTrayMenu);
 
                 // Subscribed last, only after the icon exists; if construction throws, no state
                 // handler is attached.
@@ -113,7 +113,7 @@ namespace TelroRex.Services
         // ------------------------------------------------------------------
         // UI thread helper — marshals action to WPF dispatcher
         // ------------------------------------------------------------------
-        private static void UI(Action action)
+        private static void RunOnUiThread(Action action)
         {
             // Null when there is no WPF Application yet or it is gone; the action is then dropped
             // silently, so callers must not rely on it having run.
@@ -124,7 +124,7 @@ namespace TelroRex.Services
             if (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished) return;
 
             // Runs inline on the UI thread and blocks the caller otherwise; the action always runs
-            // synchronously before UI returns, or never.
+            // synchronously before RunOnUiThread returns, or never.
             if (dispatcher.CheckAccess()) action();
             else dispatcher.Invoke(action);
         }
@@ -194,7 +194,7 @@ namespace TelroRex.Services
 
         private void DoQuit()
         {
-            UI(() =>
+            RunOnUiThread(() =>
             {
                 try
                 {
@@ -238,7 +238,7 @@ namespace TelroRex.Services
         {
             // Only left and right clicks toggle the tray menu
             if (e.Button != MouseButtons.Left && e.Button != MouseButtons.Right) return;
-            UI(() =>
+            RunOnUiThread(() =>
             {
                 if (_trayMenu is null) return;
                 // A second click on the icon hides the open menu rather than reopening it.
@@ -254,7 +254,7 @@ namespace TelroRex.Services
             // action runs.
             if (_notifyIcon is null) return;
 
-            UI(() =>
+            RunOnUiThread(() =>
             {
                 if (_notifyIcon is null) return;
                 _notifyIcon.Text = e.NewState switch
@@ -294,14 +294,14 @@ namespace TelroRex.Services
             try
             {
                 // ConfigureAwait(false) resumes off the UI thread, so every UI touch after this
-                // point must go through UI.
+                // point must go through RunOnUiThread.
                 var servers = await _getServersUseCase.ExecuteAsync().ConfigureAwait(false);
                 // Servers with no ping sort last as int.MaxValue, e.g. pings 40, null, 25 pick the
                 // 25 ms server; ties keep the use case's order.
                 var best = servers.OrderBy(s => s.PingMilliseconds ?? int.MaxValue).FirstOrDefault();
                 // No servers at all: the window is shown so the user can see why nothing
                 // connected.
-                if (best is null) { UI(ShowMainWindow); return; }
+                if (best is null) { RunOnUiThread(ShowMainWindow); return; }
 
                 var options = new ConnectionOptions
                 {
@@ -312,12 +312,12 @@ namespace TelroRex.Services
                     ProxyTwitch       = _userSettings.ProxyTwitch,
                 };
                 var result = await _connectUseCase.ExecuteAsync(best, options).ConfigureAwait(false);
-                if (!result.IsSuccess) UI(ShowMainWindow);
+                if (!result.IsSuccess) RunOnUiThread(ShowMainWindow);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Tray connect failed");
-                UI(ShowMainWindow);
+                RunOnUiThread(ShowMainWindow);
             }
         }
 
@@ -341,12 +341,11 @@ namespace TelroRex.Services
         /// </summary>
         private static void ShowMainWindow()
         {
-            var mw = System.Windows.Application.Current.MainWindow;
-            if (mw is MainWindow main)
+            if (System.Windows.Application.Current.MainWindow is MainWindow main)
             {
                 // Restore from tray — does NOT change the active tab.
                 main.Dispatcher.BeginInvoke(
-                    (Action)(() => main.BringToFront()),
+                    () => main.BringToFront(),
                     DispatcherPriority.ApplicationIdle);
             }
         }
@@ -356,7 +355,7 @@ namespace TelroRex.Services
         /// </summary>
         public void HideToTray()
         {
-            UI(() =>
+            RunOnUiThread(() =>
             {
                 // The window is hidden, not closed, so it can be restored from the tray.
                 System.Windows.Application.Current.MainWindow?.Hide();
@@ -418,7 +417,7 @@ namespace TelroRex.Services
         {
             if (_notifyIcon == null) return;
 
-            UI(() =>
+            RunOnUiThread(() =>
             {
                 // Re-checked on the UI thread because DoQuit or Dispose may have cleared the icon
                 // between the outer check and this action running.

@@ -142,7 +142,7 @@ internal sealed class BackendUpcomingReleasesProvider : INewsProvider
                 // Only the calendar date is kept, pinned to UTC midnight, so time-of-day in
                 // released_on is dropped.
                 var utc = DateTime.SpecifyKind(rel.Date, DateTimeKind.Utc);
-                var dto = new DateTimeOffset(utc, TimeSpan.Zero);
+                var releaseDate = new DateTimeOffset(utc, TimeSpan.Zero);
                 // The slug is escaped because it comes straight from the response and ends up in a
                 // path.
                 var itemUrl = new Uri($"https://rawg.io/games/{Uri.EscapeDataString(slug)}", UriKind.Absolute);
@@ -164,9 +164,9 @@ internal sealed class BackendUpcomingReleasesProvider : INewsProvider
                     Url = itemUrl,
                     Source = "ValreDor",
                     PublishedAt = DateTimeOffset.UtcNow,
-                    ReleaseDateUtc = dto,
-                    EventAt = dto,
-                    IsUpcoming = dto > now,
+                    ReleaseDateUtc = releaseDate,
+                    EventAt = releaseDate,
+                    IsUpcoming = releaseDate > now,
                     ThumbnailUrl = thumb,
                     StoreDisplay = "RAWG",
                     StoreKey = "rawg",

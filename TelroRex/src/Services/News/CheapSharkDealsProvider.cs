@@ -109,16 +109,15 @@ internal sealed class CheapSharkDealsProvider : INewsProvider
             // MinValue marks a deal with no usable timestamp, so it sorts last among equal
             // savings.
             var published = DateTimeOffset.MinValue;
-            if (long.TryParse(lastChangeRaw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var lcMs) &&
-                lcMs > 0)
+            if (long.TryParse(lastChangeRaw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var lastChangeSeconds) &&
+                lastChangeSeconds > 0)
             {
-                // Despite the Ms naming, both values are read as Unix seconds.
-                published = DateTimeOffset.FromUnixTimeSeconds(lcMs);
+                published = DateTimeOffset.FromUnixTimeSeconds(lastChangeSeconds);
             }
-            else if (long.TryParse(fallbackReleaseRaw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rMs) &&
-                     rMs > 0)
+            else if (long.TryParse(fallbackReleaseRaw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var releaseSeconds) &&
+                     releaseSeconds > 0)
             {
-                published = DateTimeOffset.FromUnixTimeSeconds(rMs);
+                published = DateTimeOffset.FromUnixTimeSeconds(releaseSeconds);
             }
 
             list.Add(new NewsItem
@@ -166,10 +165,9 @@ internal sealed class CheapSharkDealsProvider : INewsProvider
         if (_storeIdsAllow is { Count: > 0 })
             query.Add("storeID=" + string.Join(",", _storeIdsAllow.OrderBy(static x => x)));
         // UriBuilder escapes the assembled query; the commas in the store list are passed as is.
-        var b = new UriBuilder(EndpointBase)
+        return new UriBuilder(EndpointBase)
         {
             Query = string.Join("&", query)
-        };
-        return b.Uri;
+        }.Uri;
     }
 }

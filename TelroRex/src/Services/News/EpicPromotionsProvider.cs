@@ -91,15 +91,15 @@ internal sealed class EpicPromotionsProvider : INewsProvider
 
             // discount% = (original − discount) / original × 100
             var priceEl      = el.GetPropertyOrNull("price")?.GetPropertyOrNull("totalPrice");
-            var discount     = priceEl?.GetPropertyDecimalOrNull("discountPrice");
+            var discountPrice = priceEl?.GetPropertyDecimalOrNull("discountPrice");
             var original     = priceEl?.GetPropertyDecimalOrNull("originalPrice");
 
             decimal? pct;
             // For example, a discount of 4.99 on an original of 19.99 gives (1 − 0.2496) × 100 =
             // 75.04. A zero discount price with no usable original price still counts as 100% off.
-            if (discount is { } d && original is { } o && o > 0)
+            if (discountPrice is { } d && original is { } o && o > 0)
                 pct = decimal.Round((1m - d / o) * 100m, 2);
-            else if (discount is 0m)
+            else if (discountPrice is 0m)
                 pct = 100m;
             else pct = null;
 
@@ -127,7 +127,7 @@ internal sealed class EpicPromotionsProvider : INewsProvider
                 GameKey             = !string.IsNullOrWhiteSpace(slug) ? $"epic:{slug}" : $"epic:{title.ToLowerInvariant().Replace(" ", "-")}",
                 CanonicalGameId     = !string.IsNullOrWhiteSpace(slug) ? $"epic:{slug}" : null,
                 SavingsPercent      = pct,
-                Price               = discount,
+                Price               = discountPrice,
                 OriginalPrice       = original,
                 DealEndsAt          = endsAt != default ? endsAt : null,
                 Store               = "Epic",
@@ -168,10 +168,10 @@ internal sealed class EpicPromotionsProvider : INewsProvider
             }
         }
 
-        if (el.TryGetProperty("offerMappings", out var mappingsEl2) &&
-            mappingsEl2.ValueKind == JsonValueKind.Array)
+        if (el.TryGetProperty("offerMappings", out var offerMappingsEl) &&
+            offerMappingsEl.ValueKind == JsonValueKind.Array)
         {
-            foreach (var m in mappingsEl2.EnumerateArray())
+            foreach (var m in offerMappingsEl.EnumerateArray())
             {
                 var maybe = m.GetPropertyStringOrNull("pageSlug");
                 if (!string.IsNullOrWhiteSpace(maybe))

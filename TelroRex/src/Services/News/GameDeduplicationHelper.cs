@@ -148,10 +148,10 @@ internal static class GameDeduplicationHelper
         if (a.Equals(b, StringComparison.OrdinalIgnoreCase)) return a;
         
         // Объединяем уникальные платформы
-        var split1 = a.Split(new[] { '•', ',', '|' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var split2 = b.Split(new[] { '•', ',', '|' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var platformsA = a.Split(new[] { '•', ',', '|' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var platformsB = b.Split(new[] { '•', ',', '|' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         // First spelling of each platform is kept; order is a then b.
-        var combined = split1.Concat(split2).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        var combined = platformsA.Concat(platformsB).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         
         return string.Join(" • ", combined);
     }

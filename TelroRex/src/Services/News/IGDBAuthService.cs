@@ -66,7 +66,7 @@ public sealed class IGDBAuthService
     {
         try
         {
-            using var client = _httpClientFactory.CreateClient("NewsFeed");
+            using var client = _httpClientFactory.CreateClient(NewsHttpDownloader.ClientName);
             var url = $"https://id.twitch.tv/oauth2/token?client_id={_clientId}&client_secret={_clientSecret}&grant_type=client_credentials";
             
             using var request = new HttpRequestMessage(HttpMethod.Post, url);

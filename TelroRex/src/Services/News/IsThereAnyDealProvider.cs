@@ -39,12 +39,12 @@ internal sealed class IsThereAnyDealProvider : INewsProvider
 
         using var doc = JsonDocument.Parse(bytes);
         // The deals sit under data.list; any other shape gives an empty result.
-        var resp = doc.RootElement.GetPropertyOrNull("data")?.GetPropertyOrNull("list");
-        if (resp is null || resp.Value.ValueKind != JsonValueKind.Array)
+        var deals = doc.RootElement.GetPropertyOrNull("data")?.GetPropertyOrNull("list");
+        if (deals is null || deals.Value.ValueKind != JsonValueKind.Array)
             return Array.Empty<NewsItem>();
 
         var list = new List<NewsItem>();
-        foreach (var el in resp.Value.EnumerateArray())
+        foreach (var el in deals.Value.EnumerateArray())
         {
             var title = el.GetPropertyStringOrNull("title");
             var id = el.GetPropertyStringOrNull("plain");

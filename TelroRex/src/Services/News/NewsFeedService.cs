@@ -43,8 +43,7 @@ public sealed class NewsFeedService
     /// </summary>
     public async Task<NewsFeedSnapshot?> LoadCacheAsync(CancellationToken cancellationToken)
     {
-        var snapshot = await _cache.LoadAsync(cancellationToken).ConfigureAwait(false);
-        return snapshot;
+        return await _cache.LoadAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -268,7 +267,7 @@ public sealed class NewsFeedService
             .ToList();
 
         // Remaining releases and events (by EventAt)
-        var conferences = items.Where(i => i.Kind == NewsItemKind.Release && !upcoming.Contains(i))
+        var remainingReleases = items.Where(i => i.Kind == NewsItemKind.Release && !upcoming.Contains(i))
             .OrderBy(EventOrReleaseOrMax)
             .ToList();
 
@@ -278,19 +277,17 @@ public sealed class NewsFeedService
             .ToList();
 
         // Everything else
-        var others = items.Except(deals).Except(upcoming).Except(conferences).Except(delays)
+        var others = items.Except(deals).Except(upcoming).Except(remainingReleases).Except(delays)
             .OrderByDescending(i => i.PublishedAt)
             .ToList();
 
         // Combine ordered sets
-        var ordered = exclusiveTimed.Concat(dealsOrdered)
+        return exclusiveTimed.Concat(dealsOrdered)
             .Concat(upcoming)
-            .Concat(conferences)
+            .Concat(remainingReleases)
             .Concat(delays)
             .Concat(others)
             .ToArray();
-
-        return ordered;
     }
 
     private IReadOnlyList<NewsItem> NormalizePublishedAt(IReadOnlyList<NewsItem> items)

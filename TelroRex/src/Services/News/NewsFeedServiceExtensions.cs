@@ -173,7 +173,7 @@ public static class NewsFeedServiceExtensions
             providers.Add(new GOGDealsProvider(
                 downloader,
                 cfg.MaxItemsPerProvider,
-                (decimal)cfg.GOGMinDiscountPercent));
+                cfg.GOGMinDiscountPercent));
         }
 
         if (cfg.EnableIGDB && !string.IsNullOrWhiteSpace(cfg.IGDBClientId) && !string.IsNullOrWhiteSpace(cfg.IGDBClientSecret))

@@ -83,7 +83,7 @@ internal sealed class RAWGReleaseProvider : INewsProvider
                 if (parsedReleaseDate.HasValue && parsedReleaseDate.Value < now.AddDays(-7))
                     continue;
 
-                var url2 = new Uri($"https://rawg.io/games/{slug}", UriKind.Absolute);
+                var itemUrl = new Uri($"https://rawg.io/games/{slug}", UriKind.Absolute);
 
                 Uri? thumbnailUrl = null;
                 // Only absolute https image URLs become thumbnails; anything else leaves the
@@ -117,7 +117,7 @@ internal sealed class RAWGReleaseProvider : INewsProvider
                     Kind = NewsItemKind.Release,
                     Title = name,
                     Summary = null,
-                    Url = url2,
+                    Url = itemUrl,
                     Source = "rawg.io",
                     PublishedAt = DateTimeOffset.UtcNow,
                     ReleaseDateUtc = parsedReleaseDate,

@@ -119,8 +119,8 @@ internal sealed class SteamAppDetailsProvider : INewsProvider
             {
                 // Prices arrive in minor units: final 1999 becomes 19.99; a 100% discount with
                 // final 0 becomes 0.00 here but a null raw value below.
-                decimal? priceMajor = finalC < 0 ? null : (decimal)finalC / 100m;
-                decimal? origMajor = initialC < 0 ? null : (decimal)initialC / 100m;
+                decimal? priceMajor = finalC < 0 ? null : finalC / 100m;
+                decimal? origMajor = initialC < 0 ? null : initialC / 100m;
                 var deal = new NewsItem {
                         Kind = NewsItemKind.Deal,
                         Title = title.Trim(),
