@@ -8,6 +8,7 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.Input;
 using TelroRex.Core.Application.DTOs;
 using TelroRex.Core.Application.Ports;
+using TelroRex.Core.Infrastructure.SingBox;
 using TelroRex.Core.Infrastructure.Updates;
 using TelroRex.Services;
 using TelroRex.Utilities;
@@ -498,7 +499,7 @@ public sealed class AboutViewModel : ViewModelBase
             var versionFile = Path.Combine(directory, "sing-box.version");
             if (!File.Exists(singBoxPath))
             {
-                return "Sing-box: 1.13.5 (not installed)";
+                return $"Sing-box: {SingBoxCompatibility.ShippedSingBoxVersion} (not installed)";
             }
 
             var fileVersion = FileVersionInfo.GetVersionInfo(singBoxPath);
@@ -519,11 +520,11 @@ public sealed class AboutViewModel : ViewModelBase
                 }
             }
 
-            return "Sing-box: 1.13.5";
+            return $"Sing-box: {SingBoxCompatibility.ShippedSingBoxVersion}";
         }
         catch
         {
-            return "Sing-box: 1.13.5";
+            return $"Sing-box: {SingBoxCompatibility.ShippedSingBoxVersion}";
         }
     }
 

@@ -366,8 +366,7 @@ public sealed class ConnectionStatisticsViewModel : ViewModelBase
             // A missing or non-positive port falls back to 443.
             var port = server.Port > 0 ? server.Port : 443;
             // Short per-probe timeout.
-            var pingResult = await _pingService.TcpPingAsync(server.Endpoint, port, TimeSpan.FromSeconds(2)).ConfigureAwait(true);
-            CurrentPing = pingResult;
+            CurrentPing = await _pingService.TcpPingAsync(server.Endpoint, port, TimeSpan.FromSeconds(2)).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

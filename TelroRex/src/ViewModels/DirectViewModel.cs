@@ -19,7 +19,7 @@ public sealed class DirectViewModel : ViewModelBase, IDisposable
     private readonly IDirectModeService _service;
     private readonly IVpnConnectionManager _vpn;
     private readonly ILocalizationManager _localization;
-    private readonly string _preferences;
+    private readonly string _preferencesPath;
     private DirectOptions _options = Recommended(new DirectOptions());
     private bool _busy;
     private string? _error;
@@ -48,7 +48,7 @@ public sealed class DirectViewModel : ViewModelBase, IDisposable
         _vpn = vpn;
         _localization = localization;
         _diagnostics = diagnostics;
-        _preferences = preferencesPath ?? Path.Combine(Environment.GetFolderPath(
+        _preferencesPath = preferencesPath ?? Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "ValreDor", "direct",
             "preferences.json");
         try
@@ -56,8 +56,8 @@ public sealed class DirectViewModel : ViewModelBase, IDisposable
             // The file must be at most 3,000,000 bytes and must name a defined profile. Anything
             // else is ignored, and the Recommended defaults set in the field initializer stay in
             // effect.
-            if (File.Exists(_preferences) && new FileInfo(_preferences).Length <= 3_000_000 &&
-                JsonSerializer.Deserialize<DirectOptions>(File.ReadAllText(_preferences)) is
+            if (File.Exists(_preferencesPath) && new FileInfo(_preferencesPath).Length <= 3_000_000 &&
+                JsonSerializer.Deserialize<DirectOptions>(File.ReadAllText(_preferencesPath)) is
                     { } saved && Enum.IsDefined(saved.Profile))
             {
                 // Saved files with advanced configuration but no manual flag are read as manual.
@@ -80,7 +80,7 @@ public sealed class DirectViewModel : ViewModelBase, IDisposable
                 };
             }
         }
-        catch (Exception searchException) when (searchException is
+        catch (Exception preferencesException) when (preferencesException is
             IOException or UnauthorizedAccessException or JsonException or
             DirectModeException or ArgumentException) { }
         StartCommand = new AsyncRelayCommand(StartAsync,
@@ -370,12 +370,12 @@ public sealed class DirectViewModel : ViewModelBase, IDisposable
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_preferences)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(_preferencesPath)!);
             // The file is written to a side file and then moved over the target. A failed write
             // leaves the previous preferences intact.
-            string temporary = _preferences + ".tmp";
+            string temporary = _preferencesPath + ".tmp";
             await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(_options));
-            File.Move(temporary, _preferences, true);
+            File.Move(temporary, _preferencesPath, true);
         }
         catch (Exception exception) when (exception is IOException or
             UnauthorizedAccessException) { _error = "settings_save_failed"; }

@@ -479,8 +479,7 @@ public sealed class LoginViewModel : ViewModelBase
             {
                 _logger.LogWarning("❌ Failed to send code: {Error}", result.ErrorMessage);
                 // Simplify error message for display
-                var simplifiedError = SimplifyErrorMessage(result.ErrorMessage);
-                ErrorMessage = simplifiedError ?? "Failed to send code. Please try again.";
+                ErrorMessage = SimplifyErrorMessage(result.ErrorMessage) ?? "Failed to send code. Please try again.";
             }
         }
         catch (Exception ex)
@@ -488,8 +487,7 @@ public sealed class LoginViewModel : ViewModelBase
             _logger.LogError(ex, "❌ Exception during send code: {Message}", ex.Message);
             _logger.LogError(ex, "Stack trace: {StackTrace}", ex.StackTrace);
             // Simplify error message for display
-            var simplifiedError = SimplifyErrorMessage(ex.Message);
-            ErrorMessage = simplifiedError ?? "Failed to send code. Please check your internet connection and try again.";
+            ErrorMessage = SimplifyErrorMessage(ex.Message) ?? "Failed to send code. Please check your internet connection and try again.";
         }
         finally
         {
@@ -716,14 +714,12 @@ public sealed class LoginViewModel : ViewModelBase
     /// <summary>
     /// Simplifies technical error messages for user display.
     /// </summary>
-    private static string? SimplifyErrorMessage(string? errorMessage)
+    private static string? SimplifyErrorMessage(string? message)
     {
-        if (string.IsNullOrWhiteSpace(errorMessage))
+        if (string.IsNullOrWhiteSpace(message))
         {
             return null;
         }
-
-        var message = errorMessage;
 
         // Common SSL/TLS errors
         if (message.Contains("SSL", StringComparison.OrdinalIgnoreCase) ||

@@ -54,7 +54,7 @@ public sealed class ServerListViewModel : ViewModelBase
         // Загружаем настройки режима прокси
         _proxyModePolicy = _userSettingsProvider.ProxyModePolicy;
         // The stored list is joined into one domain per line, which replaces the built-in default
-        // at line 40.
+        // in the field's initializer.
         _proxyDomains = string.Join("\n", _userSettingsProvider.ProxyDomains);
 
         FilteredServers = new ObservableCollection<VpnServerEntity>();

@@ -76,8 +76,7 @@ public sealed class DevicesViewModel : ViewModelBase
         {
             IsDevicesLoading = true;
             DevicesError = null;
-            IReadOnlyList<UserDeviceDto> list = await _deviceManagement.ListDevicesAsync().ConfigureAwait(true);
-            Devices = list;
+            Devices = await _deviceManagement.ListDevicesAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {
@@ -111,8 +110,7 @@ public sealed class DevicesViewModel : ViewModelBase
             await _deviceManagement.RevokeDeviceAsync(device.DeviceId).ConfigureAwait(true);
             // After revoking, the list is fetched again from the server instead of removing the
             // entry locally. If either call fails, the old list stays shown.
-            IReadOnlyList<UserDeviceDto> list = await _deviceManagement.ListDevicesAsync().ConfigureAwait(true);
-            Devices = list;
+            Devices = await _deviceManagement.ListDevicesAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {

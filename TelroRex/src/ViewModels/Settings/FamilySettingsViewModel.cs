@@ -88,11 +88,9 @@ public sealed class FamilySettingsViewModel : ViewModelBase
 
             // Members and invitations are fetched only once an account exists; with no account
             // both lists are reset to empty so stale entries from an earlier load never show.
-            var members = await _family.ListMembersAsync().ConfigureAwait(true);
-            FamilyMembers = members;
+            FamilyMembers = await _family.ListMembersAsync().ConfigureAwait(true);
 
-            var invitations = await _family.ListInvitationsAsync().ConfigureAwait(true);
-            FamilyInvitations = invitations;
+            FamilyInvitations = await _family.ListInvitationsAsync().ConfigureAwait(true);
 
             FamilyLoaded?.Invoke(this, EventArgs.Empty);
         }
@@ -170,8 +168,7 @@ public sealed class FamilySettingsViewModel : ViewModelBase
 
             // Only the invitation list is refreshed here; LastInviteToken and the success text are
             // set before this call, so if the refresh throws they stay alongside the error.
-            var invitations = await _family.ListInvitationsAsync().ConfigureAwait(true);
-            FamilyInvitations = invitations;
+            FamilyInvitations = await _family.ListInvitationsAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {
