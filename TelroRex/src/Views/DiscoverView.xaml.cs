@@ -92,8 +92,7 @@ namespace TelroRex.Views
 
                 // Measured against the scrolled list, not the viewer, so the top is in content
                 // coordinates like the vertical offset it is compared with.
-                var pt = container.TransformToAncestor(ReleaseGroupsList).Transform(new Point(0, 0));
-                var top = pt.Y;
+                var top = container.TransformToAncestor(ReleaseGroupsList).Transform(new Point(0, 0)).Y;
 
                 // The first group overlapping the top half of the viewport wins; with offset 400
                 // and viewport 600, a group reaching 400 and starting at or before 700 qualifies.

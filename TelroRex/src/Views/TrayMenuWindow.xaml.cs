@@ -79,9 +79,7 @@ public partial class TrayMenuWindow : Window
         var windowWidth = ActualWidth > 0 ? ActualWidth : 292;
         var windowHeight = ActualHeight > 0 ? ActualHeight : 350;
 
-        var taskbarPosition = GetTaskbarPosition();
-
-        switch (taskbarPosition)
+        switch (GetTaskbarPosition())
         {
             case TaskbarPosition.Top:
                 Left = workArea.Right - windowWidth;

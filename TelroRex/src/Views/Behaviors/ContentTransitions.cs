@@ -184,8 +184,7 @@ public static class ContentTransitions
     /// </summary>
     private static TimeSpan GetTimeSpanResource(FrameworkElement fe, string key, TimeSpan fallback)
     {
-        var resource = fe.TryFindResource(key);
-        return resource switch
+        return fe.TryFindResource(key) switch
         {
             null => fallback,
             TimeSpan ts => ts,
