@@ -28,8 +28,8 @@ namespace TelroRex.Views
         private const double ProxyThumbX = 0;
 
         /// <summary>
-        /// Thumb offset for tunnel mode; it has to match the width of the switch track in the
-        /// markup.
+        /// Thumb offset for tunnel mode; it has to match the width of the switch's thumb in the
+        /// markup (the track's inner width less the thumb's).
         /// </summary>
         private const double TunThumbX = 139;
 
